@@ -160,7 +160,7 @@ namespace BrameNix.CoasterCreator
 		/// A range with max equal to min is treated as having no setting.
 		/// </summary>
 		public bool Exists => max > min;
-		public SettingRange(float min, float max, float defaultValue, float step) { this.min = min; this.max = max; this.defaultValue = defaultValue; this.step = step; }
+		public SettingRange(float min, float max, float defaultValue, float step = 0f) { this.min = min; this.max = max; this.defaultValue = defaultValue; this.step = step; }
 	}
 
 	public class SegmentTypeInfo

@@ -152,9 +152,9 @@ namespace BrameNix.CoasterCreator {
             if (builder == null || !CoasterTypes.Get(type).available) return;
 
             // The type can only change while editing; the message tells the player how to get back
-            // there from build mode or a test run.
+            // there from terrain mode or a test run.
             if (!builder.Editing) {
-                ShowMessage(EditModes.Current == EditMode.Build
+                ShowMessage(EditModes.Current == EditMode.Terrain
                                 ? "Press B to go back to coaster editing first."
                                 : "Stop the test run before changing the coaster type.", false);
                 return;

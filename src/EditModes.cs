@@ -5,12 +5,6 @@ using TMPro;
 
 namespace BrameNix.CoasterCreator
 {
-    public enum EditMode
-    {
-        Coaster,
-        Terrain
-    }
-
     /// Two ways of editing in the same game (like Planet Coaster): building the coaster, or
     /// shaping the ground. There's no menu for it - B switches between the two, since that's a
     /// button that's there whenever you're in the game anyway.

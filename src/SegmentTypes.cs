@@ -81,7 +81,7 @@ namespace BrameNix.CoasterCreator
             // An out-of-range stored turn style is clamped to the first or last style rather than
             // passed through as an unnamed enum value.
             get => (TurnStyle)Mathf.Clamp(PlayerPrefs.GetInt(k_Turn, (int)TurnStyle.Snap45),
-                0, (int)TurnStyle.Snap30);
+                0, (int)TurnStyle.Smooth);
             set => SetInt(k_Turn, (int)value);
         }
 

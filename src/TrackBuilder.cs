@@ -74,8 +74,8 @@ namespace BrameNix.CoasterCreator
 
         public Transform LastPiece => anchors.Count > 0 ? anchors[anchors.Count - 1] : stationExit;
 
-        // Edits happen only outside a test run and while edit mode is off.
-        public bool Editing => (train == null || !train.IsRunning) && EditModes.Current == EditMode.Off && EditModes.CanEdit;
+        // Edits happen only outside a test run and in coaster edit mode.
+        public bool Editing => (train == null || !train.IsRunning) && EditModes.Current == EditMode.Coaster && EditModes.CanEdit;
 
         void OnEnable()
         {
@@ -609,12 +609,12 @@ namespace BrameNix.CoasterCreator
                     SetPose(to, SegmentConstraints.ConstrainTo(
                         new Pose(to.position, to.rotation),
                         new Pose(from.position, from.rotation),
-                        rule, fromIsA: true, TangentScale));
+                        rule, poseIsEnd: true, TangentScale));
                 else if (fromFree)
                     SetPose(from, SegmentConstraints.ConstrainTo(
                         new Pose(from.position, from.rotation),
                         new Pose(to.position, to.rotation),
-                        rule, fromIsA: false, TangentScale));
+                        rule, poseIsEnd: false, TangentScale));
             }
         }
 
