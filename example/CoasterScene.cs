@@ -176,6 +176,8 @@ namespace BrameNix.CoasterCreator.Example
             grab.throwOnDetach = false;
             MeshObject("Arrow", ArrowMesh.Create(), Mat("Anchor", 1f, 0.8f, 0.2f)).transform.SetParent(anchorPrefab.transform, false);
             anchorPrefab.AddComponent<AnchorHighlight>();
+            // Holds a dragged arrow to its segments' rules.
+            anchorPrefab.AddComponent<AnchorGrabTransformer>();
 
             // Cars: a body box (and a nose on the lead car); hanging cars sit below the rail.
             var paint = Mat("Car", 0.9f, 0.2f, 0.2f);
