@@ -274,6 +274,7 @@ namespace BrameNix.CoasterCreator.Example
             var label = Child("Label", go.transform, new Vector3(0f, 0.02f, -0.03f)).AddComponent<TextMeshPro>();
             label.fontSize = 0.15f;
             label.alignment = TextAlignmentOptions.Center;
+            label.gameObject.AddComponent<FaceCamera>();
             button.label = label;
             return button;
         }

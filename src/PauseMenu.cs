@@ -618,6 +618,8 @@ namespace BrameNix.CoasterCreator
                 coaster?.Apply(builder);
                 if (landscape != null) ScenerySave.Apply(landscape, CoasterTerrain.Active);
                 SetStatus("Loaded \"" + entry.Name + "\"");
+                // Remembered so the next OpenSave starts from the loaded name.
+                CoasterFiles.LastName = entry.Name;
                 // A successful load closes the menu and resumes play.
                 Close();
             }

@@ -436,7 +436,8 @@ namespace BrameNix.CoasterCreator
                 {
                     SegmentConstraints.Decompose(to.rotation, out float pitch, out float yaw, out float roll);
 
-                    if (Mathf.Abs(roll) > 90.5f)
+                    // Only a coaster whose roll limit stops short of upside down can't invert.
+                    if (info.maxRoll <= 90f && Mathf.Abs(roll) > 90.5f)
                         problems.Add($"{where} goes upside down. {info.name} coasters can't invert.");
                     else if (Mathf.Abs(roll) > info.maxRoll + 0.5f)
                         problems.Add($"{where} banks {Mathf.Abs(roll):0}°, more than the " +

@@ -20,7 +20,7 @@ namespace BrameNix.CoasterCreator
     /// renderer needs two materials: steel, wood.
     ///
     /// Each curve of the track is its own piece, so only the curves whose frames changed are
-    /// remade; a change of style, or of the number of curves, remakes them all.
+    /// remade; a change of style remakes them all.
     /// </summary>
     [ExecuteAlways]
     [DefaultExecutionOrder(100)]
@@ -73,7 +73,6 @@ namespace BrameNix.CoasterCreator
         private TrackFrames m_Frames;
         private Mesh m_Mesh;
         private TrackStyle m_BuiltStyle = (TrackStyle)(-1);
-        private bool m_BuiltClosed;
         private bool m_Dirty = true;
 
         /// <summary>One higher after every rebuild of the mesh.</summary>
@@ -98,9 +97,6 @@ namespace BrameNix.CoasterCreator
             m_BuiltStyle = (TrackStyle)(-1);
         }
 
-        // Dimensions edited in the inspector change every piece, not just the curves that moved.
-        private void OnValidate() => m_BuiltStyle = (TrackStyle)(-1);
-
         private void OnDestroy()
         {
             if (m_Mesh == null) return;
@@ -114,9 +110,9 @@ namespace BrameNix.CoasterCreator
             m_Frames.Sync();
 
             int curves = m_Frames.CurveCount;
-            // A new style, or curves added, removed or closed into a loop, remakes every piece.
-            bool all = style != m_BuiltStyle || curves != m_Pieces.Count || m_Frames.Closed != m_BuiltClosed;
-            bool rebuild = m_Dirty || all;
+            // A new style remakes every piece; new curves have no version yet, so they are made too.
+            bool all = style != m_BuiltStyle;
+            bool rebuild = m_Dirty || all || m_Pieces.Count > curves;
             while (m_Pieces.Count > curves) m_Pieces.RemoveAt(m_Pieces.Count - 1);
             while (m_Pieces.Count < curves) m_Pieces.Add(new Piece());
 
@@ -134,7 +130,6 @@ namespace BrameNix.CoasterCreator
 
             m_Dirty = false;
             m_BuiltStyle = style;
-            m_BuiltClosed = m_Frames.Closed;
             m_Combined.Clear();
             // Selecting the wood slot first makes both submeshes exist even on steel track, so the
             // renderer's two materials keep their slots.

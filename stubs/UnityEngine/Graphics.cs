@@ -349,7 +349,7 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
     }
 
-    // ---- Particles: settings are stored; Emit only counts particles (capped by main.maxParticles). ----
+    // ---- Particles: settings are stored; Emit keeps the particles it makes (capped by main.maxParticles), which never age. ----
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
@@ -445,15 +445,38 @@ namespace UnityEngine
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             isPlaying = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear();
         }
-        public void Clear(bool withChildren = true) => particleCount = 0;
+        public void Clear(bool withChildren = true) { particleCount = 0; m_Particles.Clear(); }
         public void Emit(int count) => Emit(default(EmitParams), count);
         public void Emit(EmitParams emitParams, int count)
         {
             if (count <= 0) return;
             emittedTotal += count;
             particleCount = Math.Min(particleCount + count, Math.Max(0, m_Main.maxParticles));
+            var particle = new Particle { position = emitParams.position, velocity = emitParams.velocity, startSize = emitParams.startSize,
+                startLifetime = emitParams.startLifetime, startColor = emitParams.startColor };
+            for (int i = 0; i < count && m_Particles.Count < particleCount; i++) m_Particles.Add(particle);
+        }
+
+        /// <summary>One live particle as Emit made it (they never age here).</summary>
+        public struct Particle
+        {
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public float startSize { get; set; }
+            public float startLifetime { get; set; }
+            public Color32 startColor { get; set; }
+        }
+
+        readonly System.Collections.Generic.List<Particle> m_Particles = new System.Collections.Generic.List<Particle>();
+
+        /// <summary>Copies the live particles into the array; returns how many were copied.</summary>
+        public int GetParticles(Particle[] particles)
+        {
+            int n = Math.Min(particles.Length, Math.Min(particleCount, m_Particles.Count));
+            m_Particles.CopyTo(0, particles, 0, n);
+            return n;
         }
     }
 
