@@ -56,7 +56,7 @@ namespace BrameNix.CoasterCreator.Tests
             Step();
         }
 
-        /// Touches a collider-backed button with the right poke tip, then pulls the tip back.
+        /// Touches a collider-backed button with the right poke tip, then pulls the tip back toward the head.
         public void Poke(Component button)
         {
             var tip = Scene.rightPokePoint;
@@ -64,7 +64,7 @@ namespace BrameNix.CoasterCreator.Tests
             Vector3 target = col != null ? col.bounds.center : button.transform.position;
             tip.position = target;
             Step(2);
-            tip.position = target + Vector3.up * 0.5f;
+            tip.position = target + (Scene.head.transform.position - target).normalized * 0.3f;
             Step(2);
         }
 

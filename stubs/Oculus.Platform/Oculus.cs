@@ -69,8 +69,5 @@ namespace Oculus.Platform
 
         public static Request IsUserEntitledToApplication() =>
             new Request(s_Entitled ? null : new Error("The user is not entitled to this application."));
-
-        /// Hook: make the store answer that the user owns the app (or not).
-        public static void SetEntitledForTest(bool entitled) { s_Entitled = entitled; }
     }
 }

@@ -10,16 +10,12 @@ namespace Unity.Mathematics
     {
         public float x, y, z;
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public float3(float v) { x = v; y = v; z = v; }
         public static readonly float3 zero = default;
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
-        public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator *(float3 a, float s) => new float3(a.x * s, a.y * s, a.z * s);
         public static float3 operator *(float s, float3 a) => new float3(a.x * s, a.y * s, a.z * s);
         public static float3 operator /(float3 a, float s) => new float3(a.x / s, a.y / s, a.z / s);
-        public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
         public static implicit operator float3(UnityEngine.Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator UnityEngine.Vector3(float3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
         public bool Equals(float3 o) => x == o.x && y == o.y && z == o.z;
@@ -55,7 +51,6 @@ namespace Unity.Mathematics
             return new quaternion(new float4(axis * s, c));
         }
         public static implicit operator quaternion(UnityEngine.Quaternion q) => new quaternion(q.x, q.y, q.z, q.w);
-        public static implicit operator UnityEngine.Quaternion(quaternion q) => new UnityEngine.Quaternion(q.value.x, q.value.y, q.value.z, q.value.w);
         public bool Equals(quaternion o) => value.Equals(o.value);
         public override bool Equals(object o) => o is quaternion q && Equals(q);
         public override int GetHashCode() => value.GetHashCode();
@@ -64,52 +59,27 @@ namespace Unity.Mathematics
 
     public static class math
     {
-        public const float PI = (float)Math.PI;
         const float FLT_MIN_NORMAL = 1.175494351e-38f;
         public static float3 up() => new float3(0f, 1f, 0f);
-        public static float3 down() => new float3(0f, -1f, 0f);
         public static float3 forward() => new float3(0f, 0f, 1f);
-        public static float3 back() => new float3(0f, 0f, -1f);
-        public static float3 right() => new float3(1f, 0f, 0f);
-        public static float3 left() => new float3(-1f, 0f, 0f);
         public static float dot(float3 a, float3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static float3 cross(float3 a, float3 b) => new float3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float lengthsq(float3 v) => dot(v, v);
-        public static float length(float3 v) => (float)Math.Sqrt(dot(v, v));
-        public static float distance(float3 a, float3 b) => length(b - a);
         public static float3 normalize(float3 v) => v * (1f / (float)Math.Sqrt(dot(v, v)));
         public static float3 normalizesafe(float3 v, float3 defaultvalue = default)
         {
             float len = dot(v, v);
             return len > FLT_MIN_NORMAL ? v * (1f / (float)Math.Sqrt(len)) : defaultvalue;
         }
-        public static float lerp(float a, float b, float t) => a + t * (b - a);
         public static float3 lerp(float3 a, float3 b, float t) => a + t * (b - a);
         public static float clamp(float v, float a, float b) => Math.Max(a, Math.Min(b, v));
-        public static float min(float a, float b) => Math.Min(a, b);
-        public static float max(float a, float b) => Math.Max(a, b);
-        public static float abs(float v) => Math.Abs(v);
-        public static float sqrt(float v) => (float)Math.Sqrt(v);
-        public static float sin(float v) => (float)Math.Sin(v);
-        public static float cos(float v) => (float)Math.Cos(v);
         public static float acos(float v) => (float)Math.Acos(v);
-        public static float atan2(float y, float x) => (float)Math.Atan2(y, x);
         // v + 2w(u x v) + 2 u x (u x v), u = q.xyz.
         public static float3 rotate(quaternion q, float3 v)
         {
             float3 u = q.value.xyz;
             float3 t = 2f * cross(u, v);
             return v + q.value.w * t + cross(u, t);
-        }
-        public static float3 mul(quaternion q, float3 v) => rotate(q, v);
-        public static quaternion mul(quaternion a, quaternion b)
-        {
-            float4 p = a.value, q = b.value;
-            return new quaternion(
-                p.w * q.x + p.x * q.w + p.y * q.z - p.z * q.y,
-                p.w * q.y + p.y * q.w + p.z * q.x - p.x * q.z,
-                p.w * q.z + p.z * q.w + p.x * q.y - p.y * q.x,
-                p.w * q.w - p.x * q.x - p.y * q.y - p.z * q.z);
         }
     }
 }

@@ -13,17 +13,16 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl
     {
         internal static readonly List<ButtonControl> s_All = new List<ButtonControl>();
-        int m_PressFrame = -1, m_ReleaseFrame = -1;
+        int m_PressFrame = -1;
 
         public ButtonControl(string name) { this.name = name; s_All.Add(this); }
         public string name { get; }
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame => m_PressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => m_ReleaseFrame == Time.frameCount;
 
         public void Press() { if (isPressed) return; isPressed = true; m_PressFrame = Time.frameCount + 1; }
-        public void Release() { if (!isPressed) return; isPressed = false; m_ReleaseFrame = Time.frameCount + 1; }
-        internal void ResetState() { isPressed = false; m_PressFrame = m_ReleaseFrame = -1; }
+        public void Release() { if (!isPressed) return; isPressed = false; }
+        internal void ResetState() { isPressed = false; m_PressFrame = -1; }
     }
 }
 
@@ -54,8 +53,6 @@ namespace UnityEngine.InputSystem.XR
         public ButtonControl secondaryButton => this["SecondaryButton"];
         public ButtonControl triggerButton => this["TriggerButton"];
         public ButtonControl gripButton => this["GripButton"];
-        public ButtonControl menuButton => this["MenuButton"];
-        public ButtonControl primary2DAxisClick => this["Primary2DAxisClick"];
     }
 }
 
@@ -79,8 +76,6 @@ namespace UnityEngine.InputSystem
                 return b;
             }
         }
-        public ButtonControl escapeKey => this["escape"];
-        public ButtonControl tabKey => this["tab"];
     }
 
     public static class InputSystem
@@ -118,8 +113,6 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => Any(c => c.isPressed);
         public bool WasPressedThisFrame() => Any(c => c.wasPressedThisFrame);
-        public bool WasReleasedThisFrame() => !IsPressed() && Any(c => c.wasReleasedThisFrame);
-        public bool triggered => WasPressedThisFrame();
 
         bool Any(Predicate<ButtonControl> test)
         {
@@ -164,15 +157,8 @@ namespace UnityEngine.InputSystem
 
         public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
-        public IReadOnlyList<InputAction> actions => m_Actions;
         public bool enabled => m_Enabled || m_Actions.Exists(a => a.enabled);
 
-        public InputAction AddAction(string name, InputActionType type = default, string binding = null)
-        {
-            var a = new InputAction(name, type, binding);
-            m_Actions.Add(a);
-            return a;
-        }
         public void Enable() { m_Enabled = true; foreach (var a in m_Actions) a.Enable(); }
         public void Disable() { m_Enabled = false; foreach (var a in m_Actions) a.Disable(); }
     }
@@ -183,7 +169,5 @@ namespace UnityEngine.InputSystem
         readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
         public IReadOnlyList<InputActionMap> actionMaps => m_Maps;
         public InputActionMap AddActionMap(string name) { var m = new InputActionMap(name); m_Maps.Add(m); return m; }
-        public void Enable() { foreach (var m in m_Maps) m.Enable(); }
-        public void Disable() { foreach (var m in m_Maps) m.Disable(); }
     }
 }

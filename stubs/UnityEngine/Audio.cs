@@ -20,7 +20,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -34,14 +33,6 @@ namespace UnityEngine
             if (data == null || m_Data.Length == 0 || offsetSamples < 0) return false;
             int start = offsetSamples * channels;
             for (int i = 0; i < data.Length; i++) m_Data[(start + i) % m_Data.Length] = data[i];
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || m_Data.Length == 0 || offsetSamples < 0) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = m_Data[(start + i) % m_Data.Length];
             return true;
         }
 
@@ -68,15 +59,12 @@ namespace UnityEngine
         public AudioClip clip { get => m_Clip; set { if (value != m_Clip) { m_Clip = value; m_Position = 0; } } }
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
-        public float spread { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public bool ignoreListenerVolume { get; set; }
         public bool ignoreListenerPause { get; set; }
@@ -84,13 +72,6 @@ namespace UnityEngine
         /// <summary>False while paused, and while AudioListener.pause holds it (unless ignoreListenerPause), as in Unity.</summary>
         public bool isPlaying => m_Playing && !m_Paused && !ListenerPaused;
         bool ListenerPaused => AudioListener.pause && !ignoreListenerPause;
-
-        public float time
-        {
-            get => m_Clip != null ? (float)(m_Position / m_Clip.frequency) : 0f;
-            set { if (m_Clip != null) m_Position = Math.Clamp(value * (double)m_Clip.frequency, 0, m_Clip.samples); }
-        }
-        public int timeSamples { get => (int)m_Position; set => m_Position = Math.Max(0, value); }
 
         public void Play() { Register(); m_Playing = true; m_Paused = false; m_Position = 0; }
         public void Stop() { m_Playing = false; m_Paused = false; m_Position = 0; }

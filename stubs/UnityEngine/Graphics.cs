@@ -20,16 +20,8 @@ namespace UnityEngine
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
             set { if (m_Materials.Length == 0) m_Materials = new Material[1]; else m_Materials = (Material[])m_Materials.Clone(); m_Materials[0] = value; }
         }
-        // Like Unity, the first read gives this renderer its own copy of the shared material.
-        bool m_Instanced;
-        public Material material
-        {
-            get { if (!m_Instanced && sharedMaterial != null) { sharedMaterial = new Material(sharedMaterial); m_Instanced = true; } return sharedMaterial; }
-            set { sharedMaterial = value; m_Instanced = true; }
-        }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => m_Block = properties == null ? null : properties.Copy();
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_Block != null) dest.CopyFrom(m_Block); }
         public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
         /// <summary>World AABB of the MeshFilter's mesh bounds under this transform (a point at the position without one).</summary>
         public Bounds bounds
@@ -49,14 +41,7 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh m_Mesh;
-        bool m_Owned;
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
-        // Like Unity, the first read of `mesh` gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get { if (!m_Owned || m_Mesh == null) { m_Mesh = m_Mesh == null ? new Mesh() : m_Mesh.Copy(); m_Owned = true; } return m_Mesh; }
-            set { m_Mesh = value; m_Owned = true; }
-        }
+        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; } }
     }
 
     /// <summary>Mesh data kept for real: vertex channels, per-submesh indices with base vertex, bounds.</summary>
@@ -98,16 +83,6 @@ namespace UnityEngine
             bounds = default(Bounds);
         }
 
-        internal Mesh Copy()
-        {
-            var copy = new Mesh { name = name, bounds = bounds, indexFormat = indexFormat };
-            copy.m_Vertices.AddRange(m_Vertices); copy.m_Normals.AddRange(m_Normals); copy.m_Colors.AddRange(m_Colors);
-            for (int i = 0; i < m_UVs.Length; i++) if (m_UVs[i] != null) copy.m_UVs[i] = new List<Vector2>(m_UVs[i]);
-            copy.m_SubMeshes.Clear();
-            foreach (var s in m_SubMeshes) copy.m_SubMeshes.Add(new SubMesh { indices = (int[])s.indices.Clone(), baseVertex = s.baseVertex });
-            return copy;
-        }
-
         int MaxIndex()
         {
             int max = -1;
@@ -144,7 +119,6 @@ namespace UnityEngine
         }
 
         public void SetNormals(List<Vector3> inNormals) { if (CheckCount(inNormals.Count, "normals")) { m_Normals.Clear(); m_Normals.AddRange(inNormals); } }
-        public void SetNormals(Vector3[] inNormals) => SetNormals(new List<Vector3>(inNormals));
         public void SetColors(List<Color> inColors) { if (CheckCount(inColors.Count, "colors")) { m_Colors.Clear(); m_Colors.AddRange(inColors); } }
         public void SetColors(List<Color32> inColors)
         {
@@ -157,7 +131,6 @@ namespace UnityEngine
             if (channel < 0 || channel >= m_UVs.Length) throw new ArgumentOutOfRangeException(nameof(channel));
             if (CheckCount(uvs.Count, "uv")) m_UVs[channel] = new List<Vector2>(uvs);
         }
-        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, new List<Vector2>(uvs));
 
         public void SetTriangles(List<int> triangles, int submesh, bool updateBounds = true, int baseVertex = 0)
         {
@@ -180,26 +153,18 @@ namespace UnityEngine
             m_SubMeshes[submesh] = new SubMesh { indices = triangles.ToArray(), baseVertex = baseVertex };
             if (updateBounds) RecalculateBounds();
         }
-        public void SetTriangles(int[] triangles, int submesh, bool updateBounds = true, int baseVertex = 0) =>
-            SetTriangles(new List<int>(triangles), submesh, updateBounds, baseVertex);
 
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
         public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(m_Colors); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel]); }
         public void GetTriangles(List<int> triangles, int submesh, bool applyBaseVertex = true)
         {
             triangles.Clear();
             var s = m_SubMeshes[submesh];
             foreach (var i in s.indices) triangles.Add(applyBaseVertex ? i + s.baseVertex : i);
         }
-        public int[] GetTriangles(int submesh) { var list = new List<int>(); GetTriangles(list, submesh); return list.ToArray(); }
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].indices.Length;
-        public uint GetBaseVertex(int submesh) => (uint)m_SubMeshes[submesh].baseVertex;
 
         public Vector3[] vertices { get => m_Vertices.ToArray(); set => SetVertices(value); }
-        public Vector3[] normals { get => m_Normals.ToArray(); set => SetNormals(value); }
-        public Color[] colors { get => m_Colors.ToArray(); set => SetColors(new List<Color>(value)); }
         public Color32[] colors32
         {
             get
@@ -215,13 +180,6 @@ namespace UnityEngine
             set => SetColors(new List<Color32>(value));
         }
         static byte Byte(float v) => (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
-        public Vector2[] uv { get => m_UVs[0] == null ? new Vector2[0] : m_UVs[0].ToArray(); set => SetUVs(0, value); }
-        /// <summary>All submeshes' indices in order (base vertex applied); setting makes one submesh of them.</summary>
-        public int[] triangles
-        {
-            get { var all = new List<int>(); for (int s = 0; s < m_SubMeshes.Count; s++) all.AddRange(GetTriangles(s)); return all.ToArray(); }
-            set { subMeshCount = 1; SetTriangles(value, 0); }
-        }
 
         public void RecalculateBounds()
         {
@@ -247,7 +205,6 @@ namespace UnityEngine
         }
         public static void SetGlobalColor(int nameID, Color value) { }
         public static void SetGlobalVector(int nameID, Vector4 value) { }
-        public static void SetGlobalFloat(int nameID, float value) { }
         public static void SetGlobalTexture(int nameID, Texture value) { }
     }
 
@@ -256,22 +213,10 @@ namespace UnityEngine
         readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name;
-            foreach (var pair in source.m_Values) m_Values[pair.Key] = pair.Value;
-        }
         T Get<T>(string name) => m_Values.TryGetValue(name, out var v) && v is T t ? t : default(T);
-        /// <summary>The main colour, stored as `_BaseColor` (the URP shaders' main colour property).</summary>
-        public Color color { get => GetColor("_BaseColor"); set => SetColor("_BaseColor", value); }
-        public bool HasProperty(string name) => m_Values.ContainsKey(name);
         public Color GetColor(string name) => Get<Color>(name);
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public Vector4 GetVector(string name) => Get<Vector4>(name);
         public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
     }
 
@@ -279,11 +224,7 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
         public bool isEmpty => m_Values.Count == 0;
-        public void Clear() => m_Values.Clear();
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public Color GetColor(string name) => m_Values.TryGetValue(name, out var v) && v is Color c ? c : default(Color);
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
         internal MaterialPropertyBlock Copy() { var copy = new MaterialPropertyBlock(); copy.CopyFrom(this); return copy; }
         internal void CopyFrom(MaterialPropertyBlock other) { foreach (var pair in other.m_Values) m_Values[pair.Key] = pair.Value; }
     }
@@ -317,9 +258,7 @@ namespace UnityEngine
         bool m_Created;
         public RenderTextureDescriptor descriptor { get; }
         public RenderTexture(RenderTextureDescriptor desc) { descriptor = desc; width = desc.width; height = desc.height; }
-        public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.ARGB32, depth)) { }
         public bool Create() => m_Created = true;
-        public bool IsCreated() => m_Created;
         public void Release() => m_Created = false;
         public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { var t = new RenderTexture(desc); t.Create(); return t; }
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
@@ -327,7 +266,6 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) { }
         public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
     }
@@ -344,9 +282,6 @@ namespace UnityEngine
     {
         public LightType type { get; set; } = LightType.Point;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
     }
 
     // ---- Particles: settings are stored; Emit keeps the particles it makes (capped by main.maxParticles), which never age. ----
@@ -368,18 +303,13 @@ namespace UnityEngine
         {
             public bool playOnAwake { get; set; } = true;
             public bool loop { get; set; } = true;
-            public float duration { get; set; } = 5f;
             public int maxParticles { get; set; } = 1000;
-            public MinMaxCurve startLifetime { get; set; } = 5f;
-            public MinMaxCurve startSpeed { get; set; } = 5f;
-            public MinMaxCurve startSize { get; set; } = 1f;
-            public MinMaxGradient startColor { get; set; } = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
             public MinMaxCurve gravityModifier { get; set; } = 0f;
             public ParticleSystemSimulationSpace simulationSpace { get; set; } = ParticleSystemSimulationSpace.Local;
             public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
         }
-        public class EmissionModule { public bool enabled { get; set; } = true; public MinMaxCurve rateOverTime { get; set; } = 10f; }
-        public class ShapeModule { public bool enabled { get; set; } = true; public float radius { get; set; } = 1f; }
+        public class EmissionModule { public bool enabled { get; set; } = true; }
+        public class ShapeModule { public bool enabled { get; set; } = true; }
         public class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } }
         public class SizeOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve size { get; set; } = 1f; }
         public class LimitVelocityOverLifetimeModule
@@ -405,9 +335,7 @@ namespace UnityEngine
         {
             public Color color;
             public Gradient gradient;
-            public MinMaxGradient(Color color) { this.color = color; gradient = null; }
             public MinMaxGradient(Gradient gradient) { color = default(Color); this.gradient = gradient; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
@@ -439,7 +367,6 @@ namespace UnityEngine
         /// <summary>Total particles ever emitted by Emit calls (stand-in extra, not capped).</summary>
         public int emittedTotal { get; private set; }
         public bool isPlaying { get; private set; } = true; // main.playOnAwake defaults to true
-        public bool isStopped => !isPlaying;
 
         public void Play(bool withChildren = true) => isPlaying = true;
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
@@ -448,7 +375,6 @@ namespace UnityEngine
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear();
         }
         public void Clear(bool withChildren = true) { particleCount = 0; m_Particles.Clear(); }
-        public void Emit(int count) => Emit(default(EmitParams), count);
         public void Emit(EmitParams emitParams, int count)
         {
             if (count <= 0) return;
@@ -518,18 +444,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= keys[i].time)
-                {
-                    var a = keys[i - 1]; var b = keys[i];
-                    return b.time > a.time ? a.value + (b.value - a.value) * (time - a.time) / (b.time - a.time) : b.value;
-                }
-            return keys[keys.Length - 1].value;
-        }
     }
 }
 

@@ -12,14 +12,12 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public int triangleIndex;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     /// <summary>A collider shape. Enabled by default; Unity's Collider is a Component with its own `enabled`.</summary>
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         /// <summary>World-space AABB of the shape.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         /// <summary>The point of the shape nearest to `position` (the position itself when inside).</summary>
@@ -126,7 +124,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         public override Bounds bounds =>
             sharedMesh == null ? new Bounds(transform.position, Vector3.zero) : ServicesGeometry.WorldBounds(transform, sharedMesh.bounds.min, sharedMesh.bounds.max);
@@ -174,26 +171,15 @@ namespace UnityEngine
         }
     }
 
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
-
     /// <summary>A capsule along Y; Move shifts the transform without collision.</summary>
     public class CharacterController : Collider
     {
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
         public float minMoveDistance { get; set; } = 0.001f;
-        public float slopeLimit { get; set; } = 45f;
         public float height { get; set; } = 2f;
         public float radius { get; set; } = 0.5f;
         public Vector3 center { get; set; }
-        public Vector3 velocity { get; private set; }
-
-        public CollisionFlags Move(Vector3 motion)
-        {
-            if (!enabled || !gameObject.activeInHierarchy || motion.magnitude < minMoveDistance) return CollisionFlags.None;
-            transform.position = transform.position + motion;
-            return CollisionFlags.None;
-        }
 
         public override Bounds bounds => ServicesGeometry.CapsuleBounds(transform, center, radius, height, 1);
         public override Vector3 ClosestPoint(Vector3 position) => ServicesGeometry.CapsuleClosest(transform, center, radius, height, 1, position);
@@ -205,7 +191,6 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
     }
 
     /// <summary>Shape maths shared by the collider and renderer stand-ins.</summary>

@@ -29,7 +29,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
         public List<IXRSelectInteractor> interactorsSelecting => m_Selecting;
         public bool isHovered => m_Hovering.Count > 0;
         public bool isSelected => m_Selecting.Count > 0;
-        public IXRSelectInteractor firstInteractorSelecting => m_Selecting.Count > 0 ? m_Selecting[0] : null;
 
         public XRInteractionManager interactionManager
         {
@@ -170,8 +169,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
         Vector3 m_OffsetPosition;
         Quaternion m_OffsetRotation = Quaternion.identity;
 
-        public int singleGrabTransformersCount => m_Single.Count;
-        public int multipleGrabTransformersCount => m_Multiple.Count;
         public void AddSingleGrabTransformer(XRBaseGrabTransformer transformer) { if (transformer != null && !m_Single.Contains(transformer)) m_Single.Add(transformer); }
         public void AddMultipleGrabTransformer(XRBaseGrabTransformer transformer) { if (transformer != null && !m_Multiple.Contains(transformer)) m_Multiple.Add(transformer); }
         public bool RemoveSingleGrabTransformer(XRBaseGrabTransformer transformer) => m_Single.Remove(transformer);

@@ -28,9 +28,7 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
         public Transform attachTransform { get => m_AttachTransform != null ? m_AttachTransform : transform; set => m_AttachTransform = value; }
         public List<IXRHoverInteractable> interactablesHovered => m_Hovered;
         public List<IXRSelectInteractable> interactablesSelected => m_Selected;
-        public bool hasHover => m_Hovered.Count > 0;
         public bool hasSelection => m_Selected.Count > 0;
-        public IXRSelectInteractable firstInteractableSelected => m_Selected.Count > 0 ? m_Selected[0] : null;
 
         public XRInteractionManager interactionManager
         {
@@ -228,7 +226,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors.Casters
 {
     public interface IInteractionCaster
     {
-        Transform castOrigin { get; set; }
         Transform effectiveCastOrigin { get; }
     }
 
@@ -236,7 +233,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors.Casters
     public class CurveInteractionCaster : MonoBehaviour, IInteractionCaster
     {
         [SerializeField] Transform m_CastOrigin;
-        public Transform castOrigin { get => m_CastOrigin; set => m_CastOrigin = value; }
         public Transform effectiveCastOrigin => m_CastOrigin != null ? m_CastOrigin : transform;
         public float castDistance { get; set; } = 10f;
     }
@@ -307,7 +303,5 @@ namespace UnityEngine.XR.Interaction.Toolkit.Inputs.Readers
         public ButtonControl control => m_Control?.Invoke();
         public bool ReadIsPerformed() { var c = control; return c != null && c.isPressed; }
         public bool ReadWasPerformedThisFrame() { var c = control; return c != null && c.wasPressedThisFrame; }
-        public bool ReadWasCompletedThisFrame() { var c = control; return c != null && c.wasReleasedThisFrame; }
-        public float ReadValue() => ReadIsPerformed() ? 1f : 0f;
     }
 }

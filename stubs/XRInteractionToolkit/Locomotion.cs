@@ -68,8 +68,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Locomotion.Comfort
     {
         public MonoBehaviour locomotionProvider;
         public bool enabled = true;
-        public bool overrideDefaultParameters;
-        public VignetteParameters overrideParameters = new VignetteParameters();
     }
 
     /// <summary>Keeps the providers that asked for the vignette; the strongest (smallest aperture) one shows.</summary>

@@ -15,7 +15,6 @@ namespace UnityEngine.XR.Interaction.Toolkit
     public struct InteractionLayerMask
     {
         public int value;
-        public static implicit operator int(InteractionLayerMask mask) => mask.value;
         public static implicit operator InteractionLayerMask(int value) => new InteractionLayerMask { value = value };
     }
 
@@ -52,7 +51,6 @@ namespace UnityEngine.XR.Interaction.Toolkit
         readonly List<Action<T>> m_Listeners = new List<Action<T>>();
         public void AddListener(Action<T> call) { if (call != null) m_Listeners.Add(call); }
         public void RemoveListener(Action<T> call) { m_Listeners.Remove(call); }
-        public void RemoveAllListeners() { m_Listeners.Clear(); }
         public void Invoke(T args) { foreach (var call in m_Listeners.ToArray()) call(args); }
     }
     public sealed class SelectEnterEvent : InteractionEvent<SelectEnterEventArgs> { }
@@ -88,7 +86,6 @@ namespace UnityEngine.XR.Interaction.Toolkit
             if (interactable is XRBaseInteractable i && !m_Interactables.Contains(i)) m_Interactables.Add(i);
         }
         public void UnregisterInteractable(IXRInteractable interactable) { if (interactable is XRBaseInteractable i) m_Interactables.Remove(i); }
-        public void GetRegisteredInteractables(List<IXRInteractable> results) { results.Clear(); results.AddRange(m_Interactables); }
 
         protected virtual void Update()
         {
@@ -126,8 +123,6 @@ namespace UnityEngine.XR.Interaction.Toolkit
             var args = new HoverEnterEventArgs { interactorObject = i, interactableObject = x, manager = this };
             x.hoverEntered.Invoke(args);
         }
-
-        public void HoverExit(IXRHoverInteractor interactor, IXRHoverInteractable interactable) => HoverExit(interactor, interactable, false);
 
         void HoverExit(IXRHoverInteractor interactor, IXRHoverInteractable interactable, bool canceled)
         {
@@ -191,19 +186,12 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
     public interface IXRInteractable
     {
         Transform transform { get; }
-        List<Collider> colliders { get; }
     }
     public interface IXRHoverInteractable : IXRInteractable
     {
-        bool isHovered { get; }
-        List<IXRHoverInteractor> interactorsHovering { get; }
-        bool IsHoverableBy(IXRHoverInteractor interactor);
     }
     public interface IXRSelectInteractable : IXRInteractable
     {
-        bool isSelected { get; }
-        List<IXRSelectInteractor> interactorsSelecting { get; }
-        bool IsSelectableBy(IXRSelectInteractor interactor);
     }
 }
 
@@ -214,18 +202,12 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
     public interface IXRInteractor
     {
         Transform transform { get; }
-        InteractorHandedness handedness { get; }
         Transform GetAttachTransform(IXRInteractable interactable);
-        void GetValidTargets(List<IXRInteractable> targets);
     }
     public interface IXRHoverInteractor : IXRInteractor
     {
-        bool hasHover { get; }
-        List<IXRHoverInteractable> interactablesHovered { get; }
     }
     public interface IXRSelectInteractor : IXRInteractor
     {
-        bool hasSelection { get; }
-        List<IXRSelectInteractable> interactablesSelected { get; }
     }
 }
