@@ -1,5 +1,5 @@
 // Stand-in for the Meta/Oculus Platform SDK (Oculus.Platform): the store's ownership check. Initialisation
-// succeeds; the entitlement answer is "not entitled" unless a test said otherwise. Callbacks run at once,
+// succeeds; the entitlement answer is always "not entitled". Callbacks run at once,
 // inside OnComplete.
 namespace Oculus.Platform.Models
 {
@@ -58,16 +58,11 @@ namespace Oculus.Platform
     {
         public static Request<PlatformInitialize> AsyncInitialize(string appId = null) =>
             new Request<PlatformInitialize>(new PlatformInitialize(), null);
-
-        /// Back to "not entitled" (EngineLoop.Reset calls it).
-        public static void ResetForTest() { Entitlements.s_Entitled = false; }
     }
 
     public static class Entitlements
     {
-        internal static bool s_Entitled;
-
         public static Request IsUserEntitledToApplication() =>
-            new Request(s_Entitled ? null : new Error("The user is not entitled to this application."));
+            new Request(new Error("The user is not entitled to this application."));
     }
 }
