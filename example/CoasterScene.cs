@@ -289,11 +289,13 @@ namespace BrameNix.CoasterCreator.Example
             selector = track.AddComponent<TrackSegmentSelector>();
             supports = track.AddComponent<TrackSupports>();
             var steel = Mat("Steel", 0.35f, 0.45f, 0.9f);
-            track.GetComponent<MeshRenderer>().sharedMaterial = steel;
+            var wood = Mat("Wood", 0.55f, 0.4f, 0.25f);
+            // The rails' slots are steel, wood; the supports' are steel, concrete, wood.
+            track.GetComponent<MeshRenderer>().sharedMaterials = new[] { steel, wood };
             selector.hoverMaterial = Mat("Hover", 1f, 1f, 1f, 0.25f);
             selector.selectedMaterial = Mat("Selected", 1f, 0.85f, 0.2f, 0.4f);
             var output = MeshObject("Supports", null, null, track.transform);
-            output.GetComponent<MeshRenderer>().sharedMaterials = new[] { steel, Mat("Concrete", 0.7f, 0.7f, 0.68f), Mat("Wood", 0.55f, 0.4f, 0.25f) };
+            output.GetComponent<MeshRenderer>().sharedMaterials = new[] { steel, Mat("Concrete", 0.7f, 0.7f, 0.68f), wood };
             supports.output = output.GetComponent<MeshFilter>();
         }
 
