@@ -94,7 +94,7 @@ namespace BrameNix.CoasterCreator.Tests
             using var game = Build(1);
             float y = game.Scene.builder.anchors[0].position.y;
 
-            PokeButton(game, TypeButton(game, "Hanging"));
+            game.Poke(TypeButton(game, "Hanging"));
 
             Assert.Equal(CoasterType.Hanging, game.Scene.builder.coasterType);
             Assert.Equal(TrackStyle.InvertedBM, game.Scene.trackMesh.style);
@@ -196,7 +196,7 @@ namespace BrameNix.CoasterCreator.Tests
             if (fault == "climb") arrow.position = exit.position + exit.forward * 0.05f + Vector3.up * 1.5f;
             game.Step();
 
-            PokeButton(game, TypeButton(game, "Wooden"));
+            game.Poke(TypeButton(game, "Wooden"));
 
             Assert.Equal(CoasterType.Steel, game.Scene.builder.coasterType);
             Assert.StartsWith("Can't switch to Wooden: " + message, Message(game));
@@ -212,7 +212,7 @@ namespace BrameNix.CoasterCreator.Tests
             game.Scene.builder.SetNextSegmentType(SegmentType.Launch);
             for (int i = 0; i < launches; i++) game.Scene.builder.AddSegment();
             game.Step();
-            PokeButton(game, TypeButton(game, "Wooden"));
+            game.Poke(TypeButton(game, "Wooden"));
             Assert.EndsWith(ending, Message(game));
         }
 
@@ -223,7 +223,7 @@ namespace BrameNix.CoasterCreator.Tests
             GameSettings.TrackLimits = false;
             game.Scene.builder.anchors[0].rotation = game.Scene.station.exit.rotation * Quaternion.Euler(0f, 0f, 120f);
             game.Step();
-            PokeButton(game, TypeButton(game, "Wooden"));
+            game.Poke(TypeButton(game, "Wooden"));
             Assert.Equal(CoasterType.Wooden, game.Scene.builder.coasterType);
         }
 
@@ -234,7 +234,7 @@ namespace BrameNix.CoasterCreator.Tests
             game.Scene.builder.SetCoasterType(CoasterType.Hanging, out _, out _);
             game.Scene.builder.anchors[0].rotation = game.Scene.station.exit.rotation * Quaternion.Euler(0f, 0f, 150f);
             game.Step();
-            PokeButton(game, TypeButton(game, "Steel"));
+            game.Poke(TypeButton(game, "Steel"));
             Assert.Equal(CoasterType.Steel, game.Scene.builder.coasterType);
             Assert.Equal("Switched to Steel.", Message(game));
         }
@@ -246,9 +246,9 @@ namespace BrameNix.CoasterCreator.Tests
         {
             using var game = Build(1);
             if (terrain) game.Tap(Keyboard.current["tab"]);
-            else PokeButton(game, game.Scene.testRunButton);
+            else game.Poke(game.Scene.testRunButton);
             Assert.False(game.Scene.builder.Editing);
-            PokeButton(game, TypeButton(game, "Wooden"));
+            game.Poke(TypeButton(game, "Wooden"));
             Assert.Equal(CoasterType.Steel, game.Scene.builder.coasterType);
             Assert.Equal(message, Message(game));
         }
@@ -270,7 +270,7 @@ namespace BrameNix.CoasterCreator.Tests
         public void TheCarCountCannotChangeDuringATestRun()
         {
             using var game = Build(2);
-            PokeButton(game, game.Scene.testRunButton);
+            game.Poke(game.Scene.testRunButton);
             Assert.True(game.Scene.train.IsRunning);
             game.Scene.station.SetCarCount(6);
             game.Step();
@@ -318,14 +318,6 @@ namespace BrameNix.CoasterCreator.Tests
             game.Step(2);
             tip.position = point + Vector3.up * 0.5f;
             game.Step(2);
-        }
-
-        /// Pokes a TrackEndButton. The buttons look for poke interactors at most once a second, in a static list
-        /// that outlives the last test's scene, so a second of this scene passes first.
-        static void PokeButton(Game game, Component button)
-        {
-            while (Time.unscaledTime < 1.05f) game.Step();
-            game.Poke(button);
         }
 
         /// Lifts every arrow 0.3 m, so the track stands clear of the ground.

@@ -363,7 +363,7 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => m_Limit;
 
         /// <summary>Particles emitted since the last Clear (they never age here), at most main.maxParticles.</summary>
-        public int particleCount { get; private set; }
+        public int particleCount => m_Particles.Count;
         /// <summary>Total particles ever emitted by Emit calls (stand-in extra, not capped).</summary>
         public int emittedTotal { get; private set; }
         public bool isPlaying { get; private set; } = true; // main.playOnAwake defaults to true
@@ -374,15 +374,14 @@ namespace UnityEngine
             isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear();
         }
-        public void Clear(bool withChildren = true) { particleCount = 0; m_Particles.Clear(); }
+        public void Clear(bool withChildren = true) => m_Particles.Clear();
         public void Emit(EmitParams emitParams, int count)
         {
             if (count <= 0) return;
             emittedTotal += count;
-            particleCount = Math.Min(particleCount + count, Math.Max(0, m_Main.maxParticles));
             var particle = new Particle { position = emitParams.position, velocity = emitParams.velocity, startSize = emitParams.startSize,
                 startLifetime = emitParams.startLifetime, startColor = emitParams.startColor };
-            for (int i = 0; i < count && m_Particles.Count < particleCount; i++) m_Particles.Add(particle);
+            for (int i = 0; i < count && m_Particles.Count < m_Main.maxParticles; i++) m_Particles.Add(particle);
         }
 
         /// <summary>One live particle as Emit made it (they never age here).</summary>
@@ -400,7 +399,7 @@ namespace UnityEngine
         /// <summary>Copies the live particles into the array; returns how many were copied.</summary>
         public int GetParticles(Particle[] particles)
         {
-            int n = Math.Min(particles.Length, Math.Min(particleCount, m_Particles.Count));
+            int n = Math.Min(particles.Length, m_Particles.Count);
             m_Particles.CopyTo(0, particles, 0, n);
             return n;
         }
