@@ -46,6 +46,9 @@ namespace BrameNix.CoasterCreator
 
         void OnEnable()
         {
+            // Starts disarmed, so the poke that just showed this button can't press it as well;
+            // CheckTouch arms it once the poke point is past releaseDistance.
+            m_TouchArmed = false;
             m_Interactable.selectEntered.AddListener(OnSelectEntered);
             m_Interactable.hoverEntered.AddListener(OnHoverChanged);
             m_Interactable.hoverExited.AddListener(OnHoverExited);

@@ -56,16 +56,22 @@ namespace BrameNix.CoasterCreator.Tests
             Step();
         }
 
-        /// Touches a collider-backed button with the right poke tip, then pulls the tip back toward the head.
+        /// Touches a collider-backed button with the right poke tip (see the other Poke).
         public void Poke(Component button)
         {
-            var tip = Scene.rightPokePoint;
             var col = button.GetComponentInChildren<Collider>();
-            Vector3 target = col != null ? col.bounds.center : button.transform.position;
-            tip.position = target;
-            Step(2);
-            tip.position = target + (Scene.head.transform.position - target).normalized * 0.3f;
-            Step(2);
+            Poke(col != null ? col.bounds.center : button.transform.position);
+        }
+
+        /// Rests the right poke tip on a point for 0.1 s, as a fingertip does, then pulls it back toward
+        /// the head and waits out the 0.4 s in which a button can't press again.
+        public void Poke(Vector3 point)
+        {
+            var tip = Scene.rightPokePoint;
+            tip.position = point;
+            Run(0.1f);
+            tip.position = point + (Scene.head.transform.position - point).normalized * 0.3f;
+            Run(0.32f);
         }
 
         /// Aims a hand's ray at a world point.

@@ -26,24 +26,10 @@ namespace BrameNix.CoasterCreator.Tests
             return found;
         }
 
-        /// Touches the button with the right poke tip, then pulls the tip back towards the player (not
-        /// up, where it would touch the buttons higher on the same page).
-        static void Press(Game game, Transform root, string label)
-        {
-            var button = Button(root, label);
-            var tip = game.Scene.rightPokePoint;
-            Vector3 target = button.GetComponent<Collider>().bounds.center;
-            tip.position = target;
-            game.Step(2);
-            tip.position = target - button.transform.forward * 0.1f;
-            // A button can't press twice within 0.4 s, so wait that out.
-            game.Run(0.42f);
-        }
-
         static void Type(Game game, string text)
         {
             foreach (char c in text)
-                Press(game, Page(game, "Save"), c == ' ' ? "Key Space" : "Key " + char.ToLowerInvariant(c));
+                game.Poke(Button(Page(game, "Save"), c == ' ' ? "Key Space" : "Key " + char.ToLowerInvariant(c)));
         }
 
         static void OpenMenu(Game game)
@@ -80,7 +66,7 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.False(s.locomotion.activeSelf);
             Assert.True(Page(game, "Main").gameObject.activeInHierarchy);
 
-            Press(game, Page(game, "Main"), "Resume");
+            game.Poke(Button(Page(game, "Main"), "Resume"));
             Assert.False(PauseMenu.IsOpen);
             Assert.Equal(0.5f, Time.timeScale);
             Assert.True(s.locomotion.activeSelf);
@@ -112,7 +98,7 @@ namespace BrameNix.CoasterCreator.Tests
             using var game = new Game();
             CoasterFiles.Write(CoasterSave.Capture(game.Scene.builder, "My Ride"));
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Save");
+            game.Poke(Button(Page(game, "Main"), "Save"));
             var save = Page(game, "Save");
 
             Type(game, "my rid");
@@ -121,19 +107,19 @@ namespace BrameNix.CoasterCreator.Tests
             Type(game, "e");
             Assert.Equal("Replaces your saved coaster \"My Ride\"", Text(save, "Hint"));
 
-            Press(game, save, "Delete");
-            Press(game, save, "Shift");
+            game.Poke(Button(save, "Delete"));
+            game.Poke(Button(save, "Shift"));
             Type(game, "e");
             Assert.Equal("My RidE", Typed(save));
 
-            Press(game, save, "Clear");
+            game.Poke(Button(save, "Clear"));
             Assert.Equal("Type a name for your coaster", Text(save, "Hint"));
             Type(game, "qwertyuiopasdfghjklzxcvbnm");
             Assert.Equal("Qwertyuiopasdfghjklzxcvb", Typed(save));
 
             // A terrain can't take the name of one that comes with the game.
-            Press(game, save, "Clear");
-            Press(game, save, "Terrain\nonly");
+            game.Poke(Button(save, "Clear"));
+            game.Poke(Button(save, "Terrain\nonly"));
             Type(game, "meadow");
             Assert.Contains("comes with the game", Text(save, "Hint"));
             Assert.False(Button(save, "Save").GetComponent<Collider>().enabled);
@@ -149,12 +135,12 @@ namespace BrameNix.CoasterCreator.Tests
 
             void SaveAs(string what, string name)
             {
-                Press(game, Page(game, "Main"), "Save");
+                game.Poke(Button(Page(game, "Main"), "Save"));
                 var save = Page(game, "Save");
-                Press(game, save, what);
-                Press(game, save, "Clear");
+                game.Poke(Button(save, what));
+                game.Poke(Button(save, "Clear"));
                 Type(game, name);
-                Press(game, save, "Save");
+                game.Poke(Button(save, "Save"));
             }
 
             SaveAs("Coaster\n+ terrain", "park");
@@ -168,11 +154,11 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.Equal("Saved \"Land\"", Text(Page(game, "Main"), "Status"));
 
             s.terrain.Clear();
-            Press(game, Page(game, "Main"), "Save");
+            game.Poke(Button(Page(game, "Main"), "Save"));
             var page = Page(game, "Save");
-            Press(game, page, "Terrain\nonly");
+            game.Poke(Button(page, "Terrain\nonly"));
             Assert.Equal("The terrain is untouched, so there's nothing to save", Text(page, "Hint"));
-            Press(game, page, "Save");
+            game.Poke(Button(page, "Save"));
             Assert.True(page.gameObject.activeSelf);
         }
 
@@ -200,22 +186,22 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.NotEqual(ground, Heights(s.terrain));
 
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Load");
+            game.Poke(Button(Page(game, "Main"), "Load"));
             var load = Page(game, "Load");
             Assert.True(File.Exists(Saved("Old.ccc")));
             string[] rows = Enumerable.Range(1, 6).Select(i => Text(load, "Save " + i + "/Label")).ToArray();
             Assert.StartsWith("<b>Five</b>", rows[0]);
             Assert.StartsWith("<b>Old</b>", rows[4]);
             Assert.StartsWith("<b>World</b>", rows[5]);
-            Press(game, load, ">");
+            game.Poke(Button(load, ">"));
             Assert.StartsWith("<b>Meadow</b>", Text(load, "Save 1/Label"));
             Assert.Contains("comes with the game", Text(load, "Save 1/Label"));
             Assert.False(load.Find("Save 2").gameObject.activeSelf);
-            Press(game, load, "<");
+            game.Poke(Button(load, "<"));
 
-            Press(game, load, "Save 6");
+            game.Poke(Button(load, "Save 6"));
             Assert.Equal("Load \"World\"? Replaces your coaster and the terrain.", Text(load, "Info"));
-            Press(game, load, "Load");
+            game.Poke(Button(load, "Load"));
             Assert.False(PauseMenu.IsOpen);
             Assert.Equal(3, b.anchors.Count);
             Assert.Equal(CoasterType.Wooden, b.coasterType);
@@ -224,7 +210,7 @@ namespace BrameNix.CoasterCreator.Tests
 
             // Saving again starts from the name loaded, so it updates that save.
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Save");
+            game.Poke(Button(Page(game, "Main"), "Save"));
             Assert.Equal("World", Typed(Page(game, "Save")));
         }
 
@@ -234,21 +220,21 @@ namespace BrameNix.CoasterCreator.Tests
             using var game = new Game();
             var s = game.Scene;
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Settings");
+            game.Poke(Button(Page(game, "Main"), "Settings"));
             var page = Page(game, "Settings");
 
-            Press(game, page, "Accessibility");
-            Press(game, page, "Ride vignette High");
-            Press(game, page, "Moving vignette On");
-            Press(game, page, "Controls");
-            Press(game, page, "Turning Smooth");
-            Press(game, page, "Audio");
-            Press(game, page, "Music Down");
-            Press(game, page, "Sound effects Down");
+            game.Poke(Button(page, "Accessibility"));
+            game.Poke(Button(page, "Ride vignette High"));
+            game.Poke(Button(page, "Moving vignette On"));
+            game.Poke(Button(page, "Controls"));
+            game.Poke(Button(page, "Turning Smooth"));
+            game.Poke(Button(page, "Audio"));
+            game.Poke(Button(page, "Music Down"));
+            game.Poke(Button(page, "Sound effects Down"));
             Assert.Equal("60%", page.GetComponentsInChildren<TextMeshPro>().First(t => t.name == "Music Value").text);
-            Press(game, page, "Advanced");
-            Press(game, page, "Track limits Off");
-            Press(game, page, "Track smoothing Off");
+            game.Poke(Button(page, "Advanced"));
+            game.Poke(Button(page, "Track limits Off"));
+            game.Poke(Button(page, "Track smoothing Off"));
             Assert.False(s.builder.Smoothing);
             Assert.False(CoasterTypes.Rule(CoasterType.Wooden, SegmentType.Track).Constrained);
 
@@ -264,17 +250,17 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.False(CoasterTypes.Rule(CoasterType.Wooden, SegmentType.Track).Constrained);
 
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Settings");
+            game.Poke(Button(Page(game, "Main"), "Settings"));
             page = Page(game, "Settings");
-            Press(game, page, "Controls");
-            Press(game, page, "Turning Snap 45°");
+            game.Poke(Button(page, "Controls"));
+            game.Poke(Button(page, "Turning Snap 45°"));
             Assert.Equal(TurnStyle.Snap45, GameSettings.Turn);
             Assert.False(s.settingsApplier.turnController.smoothTurnEnabled);
-            Press(game, page, "Turning Snap 90°");
+            game.Poke(Button(page, "Turning Snap 90°"));
             Assert.Equal(90f, s.snapTurn.turnAmount);
 
-            Press(game, page, "Advanced");
-            Press(game, page, "Reset to defaults");
+            game.Poke(Button(page, "Advanced"));
+            game.Poke(Button(page, "Reset to defaults"));
             Assert.False(PlayerPrefs.HasKey("Settings.Turn"));
             Assert.Equal(45f, s.snapTurn.turnAmount);
             Assert.False(s.vignette.locomotionVignetteProviders[0].enabled);
@@ -283,16 +269,31 @@ namespace BrameNix.CoasterCreator.Tests
         }
 
         [Fact]
+        public void APokeThatChangesThePagePressesNothingOnTheNewPage()
+        {
+            using var game = new Game();
+            PlayerPrefs.SetInt("Settings.MusicVolume", 6);
+            OpenMenu(game);
+            game.Poke(Button(Page(game, "Main"), "Settings"));
+            var page = Page(game, "Settings");
+            game.Poke(Button(page, "Advanced"));
+            game.Poke(Button(page, "Back"));
+            game.Poke(Button(Page(game, "Main"), "Settings"));
+            Assert.True(page.gameObject.activeSelf);
+            Assert.Equal(6, PlayerPrefs.GetInt("Settings.MusicVolume"));
+        }
+
+        [Fact]
         public void CreditsOpenFromTheMainPageAndBackReturns()
         {
             using var game = new Game();
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Credits");
+            game.Poke(Button(Page(game, "Main"), "Credits"));
             var credits = Page(game, "Credits");
             Assert.True(credits.gameObject.activeSelf);
             Assert.False(Page(game, "Main").gameObject.activeSelf);
             Assert.Equal("BrameNixGames", Text(credits, "BrameNixGames"));
-            Press(game, credits, "Back");
+            game.Poke(Button(credits, "Back"));
             Assert.True(Page(game, "Main").gameObject.activeSelf);
             Assert.False(credits.gameObject.activeSelf);
         }
@@ -303,43 +304,43 @@ namespace BrameNix.CoasterCreator.Tests
             using var game = new Game();
             var s = game.Scene;
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Debug");
+            game.Poke(Button(Page(game, "Main"), "Debug"));
             var debug = s.debugPanel.transform;
             Assert.True(debug.gameObject.activeInHierarchy);
 
-            Press(game, debug, "FPS counter");
+            game.Poke(Button(debug, "FPS counter"));
             Assert.True(s.fpsCounter.Visible);
-            Press(game, debug, "Slow motion");
+            game.Poke(Button(debug, "Slow motion"));
             Assert.Equal(0f, Time.timeScale);
 
-            Press(game, debug, "Load steel test track");
+            game.Poke(Button(debug, "Load steel test track"));
             Assert.True(s.builder.closed);
             Assert.Equal(CoasterType.Steel, s.builder.coasterType);
             Assert.Contains("Track: " + s.builder.anchors.Count + " pieces", Text(debug, "Stats"));
             Assert.Contains("play speed 0.25", Text(debug, "Stats"));
             Assert.DoesNotContain("Triangles: track 0.0k", Text(debug, "Stats"));
-            Press(game, debug, "Load wooden test track");
+            game.Poke(Button(debug, "Load wooden test track"));
             Assert.True(s.builder.closed);
             Assert.Equal(CoasterType.Wooden, s.builder.coasterType);
-            Press(game, debug, "Clear track");
+            game.Poke(Button(debug, "Clear track"));
             Assert.Empty(s.builder.anchors);
             Assert.False(s.builder.closed);
 
             s.rig.transform.position += new Vector3(3f, 0f, 2f);
-            Press(game, debug, "Return to spawn");
+            game.Poke(Button(debug, "Return to spawn"));
             Vector3 head = s.head.transform.position;
             Assert.True(new Vector2(head.x - s.spawnPoint.position.x, head.z - s.spawnPoint.position.z).magnitude < 0.01f);
 
-            Press(game, debug, "Supports");
+            game.Poke(Button(debug, "Supports"));
             Assert.False(s.supports.enabled);
-            Press(game, debug, "Ground shadows");
+            game.Poke(Button(debug, "Ground shadows"));
             Assert.False(s.groundShadow.enabled);
-            Press(game, debug, "Realtime shadows");
+            game.Poke(Button(debug, "Realtime shadows"));
             Assert.Equal(LightShadows.None, s.sun.shadows);
-            Press(game, debug, "Render scale");
+            game.Poke(Button(debug, "Render scale"));
             Assert.Equal(1.2f, XRSettings.eyeTextureResolutionScale);
 
-            Press(game, debug, "Back");
+            game.Poke(Button(debug, "Back"));
             Assert.True(Page(game, "Main").gameObject.activeSelf);
             game.Tap(Keyboard.current["escape"]);
             Assert.Equal(0.25f, Time.timeScale);
@@ -350,12 +351,12 @@ namespace BrameNix.CoasterCreator.Tests
         static void LoadRow(Game game, string name)
         {
             OpenMenu(game);
-            Press(game, Page(game, "Main"), "Load");
+            game.Poke(Button(Page(game, "Main"), "Load"));
             var load = Page(game, "Load");
             var row = load.GetComponentsInChildren<TrackEndButton>().First(b => b.name.StartsWith("Save ")
                 && b.transform.Find("Label").GetComponent<TextMeshPro>().text.StartsWith("<b>" + name + "</b>"));
-            Press(game, load, row.name);
-            Press(game, load, "Load");
+            game.Poke(Button(load, row.name));
+            game.Poke(Button(load, "Load"));
         }
 
         [Fact]

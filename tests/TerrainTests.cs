@@ -112,7 +112,7 @@ namespace BrameNix.CoasterCreator.Tests
         {
             using var game = Start();
             game.Tap(Game.RightHand.secondaryButton);
-            PokePanel(game, "Sand");
+            game.Poke(Spot(game, "Sand"));
             Assert.Equal(TerrainTool.Paint, game.Scene.brush.tool);
             Assert.DoesNotContain(ChunkMesh(game, k_Flat.x, k_Flat.z).colors32, c => c.g > 0);
 
@@ -138,31 +138,31 @@ namespace BrameNix.CoasterCreator.Tests
             game.Tap(Game.RightHand.secondaryButton);
             Assert.True(panel.IsShowing);
 
-            PokePanel(game, "Push");
+            game.Poke(Spot(game, "Push"));
             Assert.Equal(TerrainTool.Push, brush.tool);
             Assert.Contains(">Push<", Text(panel, "Title"));
             Assert.Same(panel.accentMaterial, Item(panel, "Push").Find("Face").GetComponent<Renderer>().sharedMaterial);
             Assert.Same(panel.buttonMaterial, Item(panel, "Pull").Find("Face").GetComponent<Renderer>().sharedMaterial);
-            PokePanel(game, "Flatten to surface");
+            game.Poke(Spot(game, "Flatten to surface"));
             Assert.Equal(TerrainTool.FlattenSurface, brush.tool);
             Assert.Contains("Flatten to surface", Text(panel, "Title"));
 
-            PokePanel(game, "Size Bar", 1f);
+            game.Poke(Spot(game, "Size Bar", 1f));
             Assert.Equal(5f, brush.radius, 3);
             Assert.Equal("160 m", Text(panel, "Size Value"));
-            PokePanel(game, "Strength Bar", 0f);
+            game.Poke(Spot(game, "Strength Bar", 0f));
             Assert.Equal(0.05f, brush.strength, 3);
             Assert.Equal("5%", Text(panel, "Strength Value"));
 
-            PokePanel(game, "Rock");
+            game.Poke(Spot(game, "Rock"));
             Assert.Equal(GroundType.Rock, brush.paint);
             Assert.Equal(TerrainTool.Paint, brush.tool);
             Assert.Contains("Paint: Rock", Text(panel, "Title"));
 
-            PokePanel(game, "Water");
+            game.Poke(Spot(game, "Water"));
             Assert.False(Item(panel, "Rock").gameObject.activeSelf);
             Assert.True(Item(panel, "Tropical Water").gameObject.activeSelf);
-            PokePanel(game, "Tropical Water");
+            game.Poke(Spot(game, "Tropical Water"));
             Assert.Equal(WaterType.Tropical, brush.water);
             Assert.Contains("Water: Tropical", Text(panel, "Title"));
         }
@@ -213,10 +213,10 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.Same(panel.buttonMaterial, undoFace.sharedMaterial);
 
             int version = terrain.Version;
-            PokePanel(game, "Undo");
+            game.Poke(Spot(game, "Undo"));
             Assert.False(terrain.HasWater);
             Assert.Equal(raised, terrain.HeightAt(k_Flat.x, k_Flat.z), 4);
-            PokePanel(game, "Undo");
+            game.Poke(Spot(game, "Undo"));
             Assert.Equal(0f, terrain.HeightAt(k_Flat.x, k_Flat.z), 2);
             Assert.True(terrain.Version > version);
             Assert.Same(panel.panelMaterial, undoFace.sharedMaterial);
@@ -231,18 +231,18 @@ namespace BrameNix.CoasterCreator.Tests
             game.Tap(Game.RightHand.secondaryButton);
             terrain.AddWater(HollowSide(terrain, -0.4f));
 
-            PokePanel(game, "Reset");
+            game.Poke(Spot(game, "Reset"));
             Assert.Equal("Sure? Press again", Text(panel, "Reset/Label"));
             Assert.True(terrain.HeightAt(12f, 14f) > 3f);
             game.Run(1f);
-            PokePanel(game, "Reset");
+            game.Poke(Spot(game, "Reset"));
             Assert.Equal("Reset all", Text(panel, "Reset/Label"));
             Assert.True(terrain.IsDefault);
             Assert.False(terrain.HasWater);
             Assert.Equal(0f, terrain.HeightAt(12f, 14f), 3);
             Assert.Equal(0f, terrain.HeightAt(-13f, 6f), 3);
 
-            PokePanel(game, "Undo");
+            game.Poke(Spot(game, "Undo"));
             Assert.True(terrain.HeightAt(12f, 14f) > 3f);
             Assert.True(terrain.HasWater);
         }
@@ -322,10 +322,10 @@ namespace BrameNix.CoasterCreator.Tests
             using var game = Start();
             var panel = game.Scene.terrainToolPanel;
             game.Tap(Game.RightHand.secondaryButton);
-            PokePanel(game, "Reset");
+            game.Poke(Spot(game, "Reset"));
             game.Run(3.2f);
             Assert.Equal("Reset all", Text(panel, "Reset/Label"));
-            PokePanel(game, "Reset");
+            game.Poke(Spot(game, "Reset"));
             Assert.True(game.Scene.terrain.HeightAt(12f, 14f) > 3f);
             Assert.Equal("Sure? Press again", Text(panel, "Reset/Label"));
         }
@@ -405,15 +405,12 @@ namespace BrameNix.CoasterCreator.Tests
         static string Text(TerrainToolPanel panel, string name) => Item(panel, name).GetComponent<TextMeshPro>().text;
 
         // Touches a panel button (or a slider bar at t of its length) with the right poke tip, then lifts it off.
-        static void PokePanel(Game game, string name, float t = 0.5f)
+        /// A spot on a terrain tool: a button's centre, or a bar at fraction t of its length.
+        static Vector3 Spot(Game game, string name, float t = 0.5f)
         {
-            var panel = game.Scene.terrainToolPanel.transform;
             var item = Item(game.Scene.terrainToolPanel, name);
             var local = new Vector3(item.localPosition.x + (name.EndsWith(" Bar") ? (t - 0.5f) * item.localScale.x : 0f), item.localPosition.y, 0f);
-            game.Scene.rightPokePoint.position = panel.TransformPoint(local);
-            game.Step(2);
-            game.Scene.rightPokePoint.position = panel.TransformPoint(local + new Vector3(0f, 0f, -0.05f));
-            game.Step(2);
+            return game.Scene.terrainToolPanel.transform.TransformPoint(local);
         }
 
         static byte[] Unpack(string text)

@@ -43,12 +43,12 @@ namespace BrameNix.CoasterCreator.Tests
         public void PokingAPaletteButtonRetypesTheNextPieceOrTheSelectedOne()
         {
             using var game = Build(1);
-            Touch(game, PaletteButton(game, "Brakes").position);
+            game.Poke(PaletteButton(game, "Brakes").position);
             Assert.Equal(SegmentType.Brakes, game.Scene.builder.nextSegment.type);
 
             game.Scene.selector.Select(Piece(game, 0));
             game.Step();
-            Touch(game, PaletteButton(game, "Chain lift").position);
+            game.Poke(PaletteButton(game, "Chain lift").position);
             Assert.Equal(SegmentType.ChainLift, Piece(game, 0).segment.type);
             Assert.Equal(SegmentType.Brakes, game.Scene.builder.nextSegment.type);
         }
@@ -171,10 +171,10 @@ namespace BrameNix.CoasterCreator.Tests
             var launch = PaletteButton(game, "Launch");
             Assert.True(launch.Find("Icon").GetComponent<Renderer>().HasPropertyBlock());
 
-            Touch(game, launch.position);
+            game.Poke(launch.position);
             game.Scene.selector.Select(Piece(game, 0));
             game.Step();
-            Touch(game, launch.position);
+            game.Poke(launch.position);
             Assert.Equal(SegmentType.Track, game.Scene.builder.nextSegment.type);
             Assert.Equal(SegmentType.Track, Piece(game, 0).segment.type);
         }
@@ -311,15 +311,6 @@ namespace BrameNix.CoasterCreator.Tests
         }
 
         /// Touches a point with the right poke tip, then pulls it away.
-        static void Touch(Game game, Vector3 point)
-        {
-            var tip = game.Scene.rightPokePoint;
-            tip.position = point;
-            game.Step(2);
-            tip.position = point + Vector3.up * 0.5f;
-            game.Step(2);
-        }
-
         /// Lifts every arrow 0.3 m, so the track stands clear of the ground.
         static void Lift(Game game)
         {
