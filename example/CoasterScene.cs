@@ -18,7 +18,7 @@ using UnityEngine.XR.Interaction.Toolkit.Samples.StarterAssets;
 namespace BrameNix.CoasterCreator.Example
 {
     /// <summary>
-    /// The game's scene, built in code as Unity would load it (notes/scene.md): every object is made
+    /// The game's scene, built in code as Unity would load it: every object is made
     /// inactive, given its components and inspector references, and the roots are switched on last in
     /// wake order, so each Awake/OnEnable finds what it needs. The art is blank placeholders.
     /// Tests build the game through <see cref="Build"/> and act as a player through the public fields.
@@ -247,6 +247,7 @@ namespace BrameNix.CoasterCreator.Example
             // The two poke buttons on the platform and the coaster type panel beside them.
             testRunButton = RunButton("Test Run Button", new Vector3(0.16f, 0.03f, 0.06f));
             rideButton = RunButton("Ride Button", new Vector3(0.16f, 0.03f, -0.06f));
+            rideButton.label.text = "RIDE";
             coasterTypePanel = Child("Coaster Type Panel", station.transform, new Vector3(0.3f, 0.2f, 0f)).AddComponent<CoasterTypePanel>();
             coasterTypePanel.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
             coasterTypePanel.tileMaterial = Mat("Tile", 0.2f, 0.25f, 0.3f);
@@ -376,7 +377,7 @@ namespace BrameNix.CoasterCreator.Example
 
         void Wire()
         {
-            // §8: one builder, selector, train, ride and height; station entry/exit shared.
+            // One builder, selector, train, ride and height; station entry/exit shared.
             builder.connector = connector;
             builder.station = station.transform;
             builder.stationEntry = station.entry;

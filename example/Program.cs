@@ -27,7 +27,7 @@ namespace BrameNix.CoasterCreator.Example
             }
 
             CoasterScene.Build();
-            Console.WriteLine("Coaster Creator running; Esc: pause menu, Tab: edit mode");
+            Console.WriteLine("The coaster builder is running; Esc: pause menu, Tab: edit mode");
             // Ctrl+C ends the run like a quit, after the current frame.
             bool interrupted = false;
             Console.CancelKeyPress += (sender, e) =>
@@ -65,7 +65,7 @@ namespace BrameNix.CoasterCreator.Example
                     next = clock.Elapsed.TotalSeconds;
             }
 
-            Console.WriteLine($"Coaster Creator stopped after {frames} frames");
+            Console.WriteLine($"The coaster builder stopped after {frames} frames");
             return 0;
         }
 

@@ -381,7 +381,7 @@ namespace BrameNix.CoasterCreator
             m_NameHint.color = new Color(0.75f, 0.9f, 1);
             top -= textHeight * 1.4f + gap;
 
-            m_Keyboard = new HologramKeyboard(m_SavePage, top, width, textHeight, buttonLayer, tileMaterial, activeTileMaterial, CoasterFiles.MaxNameLength);
+            m_Keyboard = new HologramKeyboard(m_SavePage, top, width, textHeight, buttonLayer, tileMaterial, activeTileMaterial, 24);
             m_Keyboard.Changed += RefreshNameHint;
             top -= m_Keyboard.Height + gap;
 

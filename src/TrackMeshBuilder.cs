@@ -13,8 +13,7 @@ namespace BrameNix.CoasterCreator
     /// BM: two round rails, and a box spine spineDrop below the rail plane, tied to the rails.
     /// InvertedBM: the same with the spine above the rails, since the train hangs below them.
     /// Wooden: steel straps on wood rails, on ties woodTieLength long across the track, whose
-    /// undersides are woodRailDepth below the rail plane. HalfPipe: a round-bottomed trough with
-    /// its rims at the rail plane.
+    /// undersides are woodRailDepth below the rail plane.
     ///
     /// Everything is one mesh: steel in slot 0, wood in slot 1. Both slots are always there, so the
     /// renderer needs two materials: steel, wood.
@@ -62,9 +61,6 @@ namespace BrameNix.CoasterCreator
         private const float k_WoodTieSpacing = 0.025f;
         private const float k_WoodTieWidth = 0.008f;
         private const float k_WoodTieHeight = 0.006f;
-        private const float k_TroughRadius = 0.045f;
-        private const float k_TroughThickness = 0.004f;
-        private const int k_TroughSides = 12;
 
         private readonly List<Piece> m_Pieces = new List<Piece>();
         private readonly List<TrackFrames.Frame> m_Rings = new List<TrackFrames.Frame>();
@@ -155,11 +151,7 @@ namespace BrameNix.CoasterCreator
                 m_Rings.Add(m_Frames.FrameOnCurve(curve, length * i / sections));
 
             float halfGauge = railGauge * 0.5f;
-            if (style == TrackStyle.HalfPipe)
-            {
-                Sweep(builder, Trough(k_TroughRadius, k_TroughThickness, k_TroughSides));
-            }
-            else if (style == TrackStyle.Wooden)
+            if (style == TrackStyle.Wooden)
             {
                 // Steel straps on top of wood rails that stand on the ties.
                 float strapBottom = -railSize * 0.25f;
@@ -267,23 +259,6 @@ namespace BrameNix.CoasterCreator
             {
                 float angle = Mathf.PI * 2f * s / sides;
                 outline[s] = new Vector2(x + Mathf.Cos(angle) * radius, y + Mathf.Sin(angle) * radius);
-            }
-            return outline;
-        }
-
-        /// <summary>
-        /// A half-round shell centred on the rail plane: the outer arc from the left rim under the
-        /// track to the right rim, then the inner arc back.
-        /// </summary>
-        private static Vector2[] Trough(float radius, float thickness, int sides)
-        {
-            Vector2[] outline = new Vector2[(sides + 1) * 2];
-            for (int i = 0; i <= sides; i++)
-            {
-                float angle = Mathf.PI * (1f + (float)i / sides);
-                Vector2 direction = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-                outline[i] = direction * (radius + thickness);
-                outline[outline.Length - 1 - i] = direction * radius;
             }
             return outline;
         }
