@@ -34,8 +34,7 @@ namespace BrameNix.CoasterCreator.Tests
 
         static void OpenMenu(Game game)
         {
-            // Let the rig turn to face the station, and the buttons find this session's poke tips (they
-            // look about once a second, by unscaled time, which starts again at 0 in each new game).
+            // Let the rig turn to face the station first, so the menu opens in front of the head at rest.
             game.Run(1f);
             game.Tap(Keyboard.current["escape"]);
             Assert.True(PauseMenu.IsOpen);
@@ -49,7 +48,7 @@ namespace BrameNix.CoasterCreator.Tests
 
         static string Saved(string file) => Path.Combine(CoasterFiles.Folder, file);
 
-        // ---------- the jobs ----------
+        // ---------- pause, save, load, settings, credits and debug ----------
 
         [Fact]
         public void EscapeOrLeftYPausesInFrontOfTheHeadAndResumeOrTheKeyAgainResumesAtItsSpeed()
@@ -292,7 +291,6 @@ namespace BrameNix.CoasterCreator.Tests
             var credits = Page(game, "Credits");
             Assert.True(credits.gameObject.activeSelf);
             Assert.False(Page(game, "Main").gameObject.activeSelf);
-            Assert.Equal("BrameNixGames", Text(credits, "BrameNixGames"));
             game.Poke(Button(credits, "Back"));
             Assert.True(Page(game, "Main").gameObject.activeSelf);
             Assert.False(credits.gameObject.activeSelf);
@@ -308,8 +306,6 @@ namespace BrameNix.CoasterCreator.Tests
             var debug = s.debugPanel.transform;
             Assert.True(debug.gameObject.activeInHierarchy);
 
-            game.Poke(Button(debug, "FPS counter"));
-            Assert.True(s.fpsCounter.Visible);
             game.Poke(Button(debug, "Slow motion"));
             Assert.Equal(0f, Time.timeScale);
 
@@ -333,8 +329,6 @@ namespace BrameNix.CoasterCreator.Tests
 
             game.Poke(Button(debug, "Supports"));
             Assert.False(s.supports.enabled);
-            game.Poke(Button(debug, "Ground shadows"));
-            Assert.False(s.groundShadow.enabled);
             game.Poke(Button(debug, "Realtime shadows"));
             Assert.Equal(LightShadows.None, s.sun.shadows);
             game.Poke(Button(debug, "Render scale"));

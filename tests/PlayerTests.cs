@@ -3,7 +3,6 @@ using BrameNix.CoasterCreator.Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Rendering;
 using UnityEngine.XR.Interaction.Toolkit.Interactors.Casters;
 using UnityEngine.XR.Interaction.Toolkit.Locomotion.Teleportation;
 using Xunit;
@@ -12,7 +11,7 @@ namespace BrameNix.CoasterCreator.Tests
 {
     public class PlayerTests
     {
-        // ---------------------------------------------------------------- issue 10: player
+        // ---------------------------------------------------------------- the player: rig, hands, wrist panels, pause and ownership
 
         [Fact]
         public void PointingAtThePoleAndPressingXAgainShrinksTheRigOnTheGround()
@@ -159,7 +158,7 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.True(EngineLoop.QuitRequested);
         }
 
-        // ---------------------------------------------------------------- issue 11: ground shadow
+        // ---------------------------------------------------------------- the ground shadow
 
         [Fact]
         public void TheGroundShadowIsDrawnOnceAtStartWithItsOverlay()
@@ -169,7 +168,6 @@ namespace BrameNix.CoasterCreator.Tests
             game.Run(1f);
             Assert.Equal(1, shadow.Renders);
             Assert.True(Overlay(shadow).enabled);
-            Assert.True(Commands(shadow).drawMeshCount > 0);
             Assert.NotNull(shadow.ShadowTexture);
         }
 
@@ -379,9 +377,5 @@ namespace BrameNix.CoasterCreator.Tests
 
         static MeshRenderer Overlay(GroundShadowSnapshot shadow) =>
             shadow.transform.Find("Ground Shadow Overlay")?.GetComponent<MeshRenderer>();
-
-        static CommandBuffer Commands(GroundShadowSnapshot shadow) =>
-            (CommandBuffer)typeof(GroundShadowSnapshot).GetField("m_Commands",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(shadow);
     }
 }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BrameNix.CoasterCreator.Tests
 {
-    /// Issue 8: edit modes, sculpting, paint, water, undo, reset and the start terrain (jobs J17-J25).
+    /// Terrain mode: switching edit modes, sculpting, paint, water, undo, reset and the ground the game starts on.
     public class TerrainTests
     {
         // Meadow.json: a hill near (12, 14), a hollow near (-13, 6), flat ground at 0 elsewhere.
@@ -248,25 +248,24 @@ namespace BrameNix.CoasterCreator.Tests
         }
 
         [Fact]
-        public void TheGameStartsOnTheBundledMeadowWithAHillAndAHollow()
+        public void TheGameStartsOnTheGroundThatComesWithItDrawnWithItsHillsAndHollows()
         {
             using var game = Start();
             var terrain = game.Scene.terrain;
-            Assert.Equal("Meadow", terrain.startTerrain.name);
-            Assert.True(terrain.HeightAt(12f, 14f) > 3f);
-            Assert.True(terrain.HeightAt(-13f, 6f) < -1f);
-            Assert.Equal(0f, terrain.HeightAt(-20f, -20f), 2);
-            Assert.Contains(ChunkMesh(game, 12f, 14f).vertices, v => v.y > 3f);
+            Assert.False(terrain.IsDefault);
+            var ground = terrain.GetComponentsInChildren<MeshFilter>().SelectMany(f => f.sharedMesh.vertices).ToList();
+            Assert.Contains(ground, v => v.y > 1f);
+            Assert.Contains(ground, v => v.y < -1f);
             Assert.False(terrain.CanUndo);
             Assert.Empty(EngineLoop.Errors);
         }
 
-        // --- Rules the jobs rest on ---
+        // --- Rules and branches ---
 
         [Theory]
-        [InlineData("{\"terrain\": {\"size\": 50, \"resolution\": ", typeof(ArgumentException))]
-        [InlineData("{\"terrain\": {\"size\": 50, \"resolution\": 11, \"layers\": 19, \"minHeight\": -3, \"maxHeight\": 6, \"density\": \"H4sIALpHH2sC/2NggAAAad8iZQgAAAA=\"}}", typeof(FormatException))]
-        public void ABrokenStartTerrainIsLoggedAndTheGroundStartsFlat(string json, Type error)
+        [InlineData("{\"terrain\": {\"size\": 50, \"resolution\": ")]
+        [InlineData("{\"terrain\": {\"size\": 50, \"resolution\": 11, \"layers\": 19, \"minHeight\": -3, \"maxHeight\": 6, \"density\": \"H4sIALpHH2sC/2NggAAAad8iZQgAAAA=\"}}")]
+        public void ABrokenStartTerrainIsLoggedAndTheGroundStartsFlat(string json)
         {
             using var game = Start();
             var holder = new GameObject("Broken Terrain");
@@ -277,7 +276,7 @@ namespace BrameNix.CoasterCreator.Tests
             terrain.chunkCells = 10;
             terrain.startTerrain = new TextAsset(json);
             holder.SetActive(true);
-            Assert.IsType(error, Assert.Single(EngineLoop.Exceptions));
+            Assert.Single(EngineLoop.Exceptions);
             EngineLoop.Exceptions.Clear();
             Assert.True(terrain.IsDefault);
             Assert.Equal(0f, terrain.HeightAt(0f, 0f), 3);

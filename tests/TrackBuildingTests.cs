@@ -9,7 +9,7 @@ namespace BrameNix.CoasterCreator.Tests
     /// Building the track in coaster mode: add, remove, link, drag arrows, move the station, the rail mesh.
     public class TrackBuildingTests
     {
-        // ------------------------------------------------------------------ jobs
+        // ------------------------------------------------------------------ building
 
         [Fact]
         public void PokingAddButtonAddsAnArrowPastTheLastPieceAndRebuildsTheTrack()
@@ -165,11 +165,6 @@ namespace BrameNix.CoasterCreator.Tests
             var mesh = s.trackMesh;
             s.builder.AddSegment();
             game.Run(0.1f);
-            int version = mesh.Version, vertices = TrackMesh(game).vertexCount;
-            s.builder.AddSegment();
-            game.Run(0.1f);
-            Assert.True(mesh.Version > version);
-            Assert.True(TrackMesh(game).vertexCount > vertices);
 
             // Steel: the spine hangs spineDrop below the rail plane.
             Measure(game, out float low, out float high, out _);

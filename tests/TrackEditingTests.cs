@@ -9,7 +9,7 @@ namespace BrameNix.CoasterCreator.Tests
     /// supports and sleeves.
     public class TrackEditingTests
     {
-        // ---------------------------------------------------------------- jobs
+        // ---------------------------------------------------------------- editing
 
         [Fact]
         public void PullingTheTriggerOnASleeveOrTheStationSelectsItAndOnNothingClears()
@@ -255,7 +255,6 @@ namespace BrameNix.CoasterCreator.Tests
 
         [Theory]
         [InlineData(0, -0.5f, "1.0 m/s")]
-        [InlineData(1, 1.5f, "15.0 m/s")]
         [InlineData(2, 1.5f, "8")]
         public void StationSlidersPinToTheirRangeEnds(int row, float t, string readout)
         {

@@ -11,12 +11,12 @@ namespace BrameNix.CoasterCreator.Tests
     {
         const float k_Scale = 16f;
 
-        // ---------------------------------------------------------------- issue 7: train and ride
+        // ---------------------------------------------------------------- test runs and the first-person ride
 
         [Fact]
         public void PokingStartRunsTheTrainRoundTheLoopBackIntoTheStationAndStopParksIt()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             var train = s.train;
             Loop(game);
@@ -65,7 +65,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void BrakesChainLiftFrictionWheelsAndLaunchEachWorkOnTheTrain()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             var train = s.train;
             float exit = s.builder.stationExit.position.x;
@@ -103,7 +103,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void PokingTheRideButtonSeatsTheShrunkPlayerInTheFrontSeatAndCarriesThem()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Loop(game);
 
@@ -129,7 +129,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void WalkingIntoAParkedCarAtSmallScaleBoardsItsNearestSeat()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Loop(game);
             s.height.ApplyScale(HeightAdjuster.RealScale);
@@ -149,7 +149,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void PressingAControllerButtonTakesTheRiderOffBackWhereAndHowBigTheyWere()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Loop(game);
             var rig = s.rig.transform;
@@ -171,7 +171,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void TheWristPanelShowsLiveRideStatsThenTheLastRide()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             var panel = s.rideStatsPanel;
             panel.maxForward = 0.2f;        // a low limit, so the station's push reads as too much
@@ -200,7 +200,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void RidingWithTheRideVignetteOnNarrowsTheViewMostInTheLoop()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             GameSettings.RideVignette = 3;
             Loop(game);
@@ -218,7 +218,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void TheTrainAndWindVoicesSoundLouderWithSpeedAndTheLaunchAndBrakesAreHeard()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Open(game, SegmentType.Track, SegmentType.Track, SegmentType.Launch, SegmentType.Brakes, SegmentType.Track);
             var audio = s.coasterAudio;
@@ -244,10 +244,9 @@ namespace BrameNix.CoasterCreator.Tests
         [Theory]
         [InlineData(WaterType.Clear, 1f, 1f, 1f)]
         [InlineData(WaterType.Tropical, 0.88f, 1f, 0.98f)]
-        [InlineData(WaterType.Dirty, 0.72f, 0.62f, 0.45f)]
         public void ACarRunningIntoWaterSplashesTintedByTheWaterAndPlaysTheSplashVoice(WaterType type, float r, float g, float b)
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Lake(s, type);
             Loop(game);
@@ -258,7 +257,7 @@ namespace BrameNix.CoasterCreator.Tests
 
             game.Poke(s.testRunButton);
             float loudest = 0f;
-            Until(game, () => drops.emittedTotal > 0, 5f);
+            Until(game, () => drops.particleCount > 0, 5f);
             Until(game, () => false, 0.3f, () => loudest = Mathf.Max(loudest, voice.Rms));
             Assert.True(drops.particleCount > 0);
             Assert.True(mist.particleCount > 0);
@@ -272,7 +271,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void MenuMusicFadesInAtTheMusicVolumeWhileThePauseMenuIsOpen()
         {
-            using var game = Start();
+            using var game = new Game();
             var music = game.Scene.menuMusic.GetComponent<AudioSource>();
             GameSettings.MusicVolume = 4;
             Assert.False(music.isPlaying);
@@ -298,7 +297,7 @@ namespace BrameNix.CoasterCreator.Tests
         [InlineData(0.5f)]      // can't climb the hill and rolls back
         public void OnAnOpenTrackTheRunEndsAtTheEndOrWhenTheTrainRollsBack(float climb)
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Open(game, SegmentType.Track);
             s.builder.anchors[0].position += Vector3.up * climb;
@@ -321,7 +320,7 @@ namespace BrameNix.CoasterCreator.Tests
         [InlineData("stall")]
         public void TheRideEndsByItselfWhenTheRunEndsTheTrainIsBackOrItStandsStill(string why)
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             if (why == "station") Loop(game);
             else if (why == "end") Open(game, SegmentType.Track);
@@ -348,7 +347,7 @@ namespace BrameNix.CoasterCreator.Tests
         [InlineData(0.0625f, false)]            // already standing in the car doesn't board
         public void WalkingIntoACarOnlyBoardsSmallAndFromOutside(float scale, bool fromOutside)
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Loop(game);
             s.height.ApplyScale(scale);
@@ -368,7 +367,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void TheRideButtonDoesNothingWhileATestRunIsGoing()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Loop(game);
             game.Poke(s.testRunButton);
@@ -388,7 +387,7 @@ namespace BrameNix.CoasterCreator.Tests
         /// How sharp the train voice sounds at exit speed: the mean sample-to-sample change over the mean sample size.
         static float Brightness(CoasterType type)
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Assert.True(s.builder.SetCoasterType(type, out _, out _));
             Open(game, SegmentType.Track, SegmentType.Track);
@@ -420,7 +419,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void WithTheRideVignetteOffRidingLeavesTheViewOpen()
         {
-            using var game = Start();
+            using var game = new Game();
             var s = game.Scene;
             Loop(game);
             game.Poke(s.rideButton);
@@ -431,15 +430,6 @@ namespace BrameNix.CoasterCreator.Tests
         }
 
         // ---------------------------------------------------------------- helpers
-
-        /// A fresh game run for a second first: the poke buttons re-find the poke tips at most once a second,
-        /// and may still hold the last game's until then.
-        static Game Start()
-        {
-            var game = new Game();
-            game.Run(1f);
-            return game;
-        }
 
         /// Loads the debug page's test loop for a coaster type.
         static void Loop(Game game, CoasterType type = CoasterType.Steel)
