@@ -28,8 +28,7 @@ namespace Oculus.Platform
     public class Message<T> : Message
     {
         public new delegate void Callback(Message<T> message);
-        public Message(T data, Error error) : base(error) { Data = data; }
-        public T Data { get; }
+        public Message(Error error) : base(error) { }
     }
 
     public class Request
@@ -45,11 +44,10 @@ namespace Oculus.Platform
 
     public class Request<T> : Request
     {
-        readonly T m_Data;
-        internal Request(T data, Error error) : base(error) { m_Data = data; }
+        internal Request(Error error) : base(error) { }
         public Request<T> OnComplete(Message<T>.Callback callback)
         {
-            callback?.Invoke(new Message<T>(m_Data, m_Error));
+            callback?.Invoke(new Message<T>(m_Error));
             return this;
         }
     }
@@ -57,7 +55,7 @@ namespace Oculus.Platform
     public static class Core
     {
         public static Request<PlatformInitialize> AsyncInitialize(string appId = null) =>
-            new Request<PlatformInitialize>(new PlatformInitialize(), null);
+            new Request<PlatformInitialize>(null);
     }
 
     public static class Entitlements

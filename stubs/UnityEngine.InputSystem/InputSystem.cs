@@ -93,8 +93,7 @@ namespace UnityEngine.InputSystem
         static readonly Dictionary<string, List<ButtonControl>> s_Resolved = new Dictionary<string, List<ButtonControl>>();
         readonly List<string> m_Bindings = new List<string>();
 
-        public InputAction(string name = null, InputActionType type = default, string binding = null,
-            string interactions = null, string processors = null, string expectedControlType = null)
+        public InputAction(string name = null, InputActionType type = default, string binding = null)
         {
             this.name = name;
             this.type = type;
@@ -152,15 +151,14 @@ namespace UnityEngine.InputSystem
 
     public class InputActionMap
     {
-        readonly List<InputAction> m_Actions = new List<InputAction>();
         bool m_Enabled;
 
         public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
-        public bool enabled => m_Enabled || m_Actions.Exists(a => a.enabled);
+        public bool enabled => m_Enabled;
 
-        public void Enable() { m_Enabled = true; foreach (var a in m_Actions) a.Enable(); }
-        public void Disable() { m_Enabled = false; foreach (var a in m_Actions) a.Disable(); }
+        public void Enable() { m_Enabled = true; }
+        public void Disable() { m_Enabled = false; }
     }
 
     /// Built in code by the start: `new InputActionAsset()` then `AddActionMap("XRI Head")`, ...

@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine.XR module (XR input devices and settings): only the headset's
-// user-presence sensor, which a test or the start sets, and the render-scale setting the game stores.
+// user-presence sensor, which only the tests set (InputDevices.SetHeadUserPresence; the start leaves
+// no head device), and the render-scale setting the game stores.
 namespace UnityEngine.XR
 {
     public enum XRNode { LeftEye, RightEye, CenterEye, Head, LeftHand, RightHand, GameController, TrackingReference, HardwareTracker }

@@ -60,18 +60,15 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public bool ignoreListenerVolume { get; set; }
-        public bool ignoreListenerPause { get; set; }
 
-        /// <summary>False while paused, and while AudioListener.pause holds it (unless ignoreListenerPause), as in Unity.</summary>
-        public bool isPlaying => m_Playing && !m_Paused && !ListenerPaused;
-        bool ListenerPaused => AudioListener.pause && !ignoreListenerPause;
+        /// <summary>False while paused, and while AudioListener.pause holds it, as in Unity.</summary>
+        public bool isPlaying => m_Playing && !m_Paused && !AudioListener.pause;
 
         public void Play() { Register(); m_Playing = true; m_Paused = false; m_Position = 0; }
         public void Stop() { m_Playing = false; m_Paused = false; m_Position = 0; }
@@ -101,7 +98,7 @@ namespace UnityEngine
             const int channels = 2;
             foreach (var source in s_Sources.ToArray())
             {
-                if (source == null || !source.m_Playing || source.m_Paused || source.ListenerPaused || !source.isActiveAndEnabled) continue;
+                if (source == null || !source.m_Playing || source.m_Paused || AudioListener.pause || !source.isActiveAndEnabled) continue;
                 var data = new float[frames * channels];
                 source.Fill(data, frames, channels);
                 foreach (var behaviour in source.GetComponents<MonoBehaviour>())
@@ -119,7 +116,7 @@ namespace UnityEngine
         {
             var clip = m_Clip;
             if (clip == null || clip.samples == 0) return;
-            double step = clip.frequency / (double)AudioSettings.outputSampleRate * Math.Max(0f, pitch);
+            double step = clip.frequency / (double)AudioSettings.outputSampleRate;
             for (int f = 0; f < frames; f++)
             {
                 if (m_Position >= clip.samples)

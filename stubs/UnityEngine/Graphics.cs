@@ -109,7 +109,6 @@ namespace UnityEngine
             Resize(m_Normals, m_Vertices.Count); Resize(m_Colors, m_Vertices.Count);
             foreach (var uv in m_UVs) Resize(uv, m_Vertices.Count);
         }
-        public void SetVertices(Vector3[] inVertices) => SetVertices(new List<Vector3>(inVertices));
 
         bool CheckCount(int count, string what)
         {
@@ -164,7 +163,7 @@ namespace UnityEngine
         }
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].indices.Length;
 
-        public Vector3[] vertices { get => m_Vertices.ToArray(); set => SetVertices(value); }
+        public Vector3[] vertices => m_Vertices.ToArray();
         public Color32[] colors32
         {
             get
@@ -177,7 +176,6 @@ namespace UnityEngine
                 }
                 return result;
             }
-            set => SetColors(new List<Color32>(value));
         }
         static byte Byte(float v) => (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
 
@@ -256,8 +254,7 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         bool m_Created;
-        public RenderTextureDescriptor descriptor { get; }
-        public RenderTexture(RenderTextureDescriptor desc) { descriptor = desc; width = desc.width; height = desc.height; }
+        public RenderTexture(RenderTextureDescriptor desc) { width = desc.width; height = desc.height; }
         public bool Create() => m_Created = true;
         public void Release() => m_Created = false;
         public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { var t = new RenderTexture(desc); t.Create(); return t; }
@@ -339,14 +336,14 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
-        /// <summary>Per-particle overrides for Emit (Unity's startColor is a Color32; a Color is kept here).</summary>
+        /// <summary>Per-particle overrides for Emit; each particle Emit makes keeps them.</summary>
         public struct EmitParams
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float startSize { get; set; }
             public float startLifetime { get; set; }
-            public Color startColor { get; set; }
+            public Color32 startColor { get; set; }
         }
 
         readonly MainModule m_Main = new MainModule();
@@ -379,19 +376,15 @@ namespace UnityEngine
         {
             if (count <= 0) return;
             emittedTotal += count;
-            var particle = new Particle { position = emitParams.position, velocity = emitParams.velocity, startSize = emitParams.startSize,
-                startLifetime = emitParams.startLifetime, startColor = emitParams.startColor };
+            var particle = new Particle { m_Emit = emitParams };
             for (int i = 0; i < count && m_Particles.Count < m_Main.maxParticles; i++) m_Particles.Add(particle);
         }
 
-        /// <summary>One live particle as Emit made it (they never age here).</summary>
+        /// <summary>One live particle: the EmitParams it was emitted with (they never age here).</summary>
         public struct Particle
         {
-            public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
-            public float startSize { get; set; }
-            public float startLifetime { get; set; }
-            public Color32 startColor { get; set; }
+            internal EmitParams m_Emit;
+            public Color32 startColor => m_Emit.startColor;
         }
 
         readonly System.Collections.Generic.List<Particle> m_Particles = new System.Collections.Generic.List<Particle>();
@@ -453,14 +446,13 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
 
-    /// <summary>Records nothing it could draw; keeps the target and counts the DrawMesh calls since the last Clear.</summary>
+    /// <summary>Records nothing it could draw; counts the DrawMesh calls since the last Clear.</summary>
     public class CommandBuffer : System.IDisposable
     {
         public string name { get; set; } = "";
         public int drawMeshCount { get; private set; }
-        public RenderTexture renderTarget { get; private set; }
-        public void Clear() { drawMeshCount = 0; renderTarget = null; }
-        public void SetRenderTarget(RenderTexture rt) => renderTarget = rt;
+        public void Clear() { drawMeshCount = 0; }
+        public void SetRenderTarget(RenderTexture rt) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1) => drawMeshCount++;

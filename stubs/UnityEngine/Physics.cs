@@ -11,7 +11,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public int triangleIndex;
     }
 
     /// <summary>A collider shape. Enabled by default; Unity's Collider is a Component with its own `enabled`.</summary>
@@ -134,7 +133,7 @@ namespace UnityEngine
             if (sharedMesh == null) return position;
             var best = position;
             float bestSq = float.PositiveInfinity;
-            ServicesGeometry.ForEachTriangle(transform, sharedMesh, (a, b, c, index) =>
+            ServicesGeometry.ForEachTriangle(transform, sharedMesh, (a, b, c) =>
             {
                 var q = ServicesGeometry.ClosestOnTriangle(position, a, b, c);
                 var sq = (q - position).sqrMagnitude;
@@ -152,7 +151,7 @@ namespace UnityEngine
             {
                 var s = transform.lossyScale;
                 bool mirrored = s.x * s.y * s.z < 0f;
-                ServicesGeometry.ForEachTriangle(transform, sharedMesh, (a, b, c, index) =>
+                ServicesGeometry.ForEachTriangle(transform, sharedMesh, (a, b, c) =>
                 {
                     if (mirrored) { var swap = b; b = c; c = swap; }
                     var n = Vector3.Cross(b - a, c - a);
@@ -162,7 +161,6 @@ namespace UnityEngine
                         found.distance = t;
                         found.point = origin + dir * t;
                         found.normal = n.normalized;
-                        found.triangleIndex = index;
                     }
                 });
             }
@@ -171,7 +169,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A capsule along Y; Move shifts the transform without collision.</summary>
+    /// <summary>A capsule along Y.</summary>
     public class CharacterController : Collider
     {
         public float stepOffset { get; set; } = 0.3f;
@@ -306,19 +304,18 @@ namespace UnityEngine
             return any;
         }
 
-        internal static void ForEachTriangle(Transform t, Mesh mesh, Action<Vector3, Vector3, Vector3, int> visit)
+        internal static void ForEachTriangle(Transform t, Mesh mesh, Action<Vector3, Vector3, Vector3> visit)
         {
             var vertices = new List<Vector3>();
             mesh.GetVertices(vertices);
             var m = t.localToWorldMatrix;
             for (int i = 0; i < vertices.Count; i++) vertices[i] = m.MultiplyPoint3x4(vertices[i]);
             var indices = new List<int>();
-            int index = 0;
             for (int s = 0; s < mesh.subMeshCount; s++)
             {
                 mesh.GetTriangles(indices, s);
-                for (int i = 0; i + 2 < indices.Count; i += 3, index++)
-                    visit(vertices[indices[i]], vertices[indices[i + 1]], vertices[indices[i + 2]], index);
+                for (int i = 0; i + 2 < indices.Count; i += 3)
+                    visit(vertices[indices[i]], vertices[indices[i + 1]], vertices[indices[i + 2]]);
             }
         }
 

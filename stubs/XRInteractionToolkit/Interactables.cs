@@ -158,9 +158,7 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
     public class XRGrabInteractable : XRBaseInteractable
     {
         public MovementType movementType { get; set; } = MovementType.Instantaneous;
-        public bool trackPosition { get; set; } = true;
         public bool trackRotation { get; set; } = true;
-        public bool trackScale { get; set; } = true;
         public bool throwOnDetach { get; set; } = true;
         public InteractableFarAttachMode farAttachMode { get; set; } = InteractableFarAttachMode.DeferToInteractor;
 
@@ -206,11 +204,10 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
             foreach (var transformer in (interactorsSelecting.Count > 1 ? m_Multiple : m_Single).ToArray())
                 if (transformer != null && transformer.canProcess)
                     transformer.Process(this, phase, ref pose, ref scale);
-            if (trackPosition && trackRotation) transform.SetPositionAndRotation(pose.position, pose.rotation);
-            else if (trackPosition) transform.position = pose.position;
-            else if (trackRotation) transform.rotation = pose.rotation;
+            if (trackRotation) transform.SetPositionAndRotation(pose.position, pose.rotation);
+            else transform.position = pose.position;
             var old = transform.localScale;
-            if (trackScale && (scale.x != old.x || scale.y != old.y || scale.z != old.z)) transform.localScale = scale;
+            if (scale.x != old.x || scale.y != old.y || scale.z != old.z) transform.localScale = scale;
         }
     }
 }

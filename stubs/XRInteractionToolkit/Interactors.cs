@@ -22,7 +22,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
         internal readonly List<IXRInteractable> validTargets = new List<IXRInteractable>();
 
         public InteractorHandedness handedness { get; set; }
-        public bool allowHover { get; set; } = true;
         public bool allowSelect { get; set; } = true;
         /// <summary>The attach point (grab anchor, poke tip); the interactor's own transform when none is set.</summary>
         public Transform attachTransform { get => m_AttachTransform != null ? m_AttachTransform : transform; set => m_AttachTransform = value; }
@@ -148,17 +147,14 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
     }
 
     /// <summary>
-    /// XRI 3 hand interactor. Near: interactables whose colliders are within nearCastRadius of the attach point come
+    /// XRI 3 hand interactor. Near: interactables whose colliders are within k_NearCastRadius of the attach point come
     /// first; far: those hit by the ray from farInteractionCaster.effectiveCastOrigin along its forward, castDistance long.
     /// </summary>
     public class NearFarInteractor : XRBaseInputInteractor
     {
-        IInteractionCaster m_FarCaster;
-
-        public bool enableNearCasting { get; set; } = true;
-        public bool enableFarCasting { get; set; } = true;
         /// <summary>Touch radius around the attach point (XRI's near SphereInteractionCaster radius).</summary>
-        public float nearCastRadius { get; set; } = 0.1f;
+        const float k_NearCastRadius = 0.1f;
+        IInteractionCaster m_FarCaster;
 
         /// <summary>The ray caster: the one set, else the first CurveInteractionCaster on this object or its children.</summary>
         public IInteractionCaster farInteractionCaster
@@ -178,8 +174,7 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
         internal override void UpdateValidTargets(List<XRBaseInteractable> interactables)
         {
             validTargets.Clear();
-            if (enableNearCasting) AddTouching(interactables, attachTransform.position, nearCastRadius);
-            if (!enableFarCasting) return;
+            AddTouching(interactables, attachTransform.position, k_NearCastRadius);
             var caster = farInteractionCaster;
             var origin = caster != null ? caster.effectiveCastOrigin : null;
             if (origin == null) origin = transform;
@@ -199,12 +194,12 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
     /// <summary>Poke: the game measures contact with attachTransform itself; this only hovers what the tip touches.</summary>
     public class XRPokeInteractor : XRBaseInteractor
     {
-        public float pokeHoverRadius { get; set; } = 0.005f;
+        const float k_PokeHoverRadius = 0.005f;
 
         internal override void UpdateValidTargets(List<XRBaseInteractable> interactables)
         {
             validTargets.Clear();
-            AddTouching(interactables, attachTransform.position, pokeHoverRadius);
+            AddTouching(interactables, attachTransform.position, k_PokeHoverRadius);
         }
     }
 
@@ -296,12 +291,10 @@ namespace UnityEngine.XR.Interaction.Toolkit.Inputs.Readers
     {
         readonly Func<ButtonControl> m_Control;
 
-        public XRInputButtonReader() { }
         public XRInputButtonReader(Func<ButtonControl> control) { m_Control = control; }
 
-        /// <summary>The bound button, or null (no hand, no device).</summary>
-        public ButtonControl control => m_Control?.Invoke();
-        public bool ReadIsPerformed() { var c = control; return c != null && c.isPressed; }
-        public bool ReadWasPerformedThisFrame() { var c = control; return c != null && c.wasPressedThisFrame; }
+        // The bound button is null without a hand (no device).
+        public bool ReadIsPerformed() { var c = m_Control(); return c != null && c.isPressed; }
+        public bool ReadWasPerformedThisFrame() { var c = m_Control(); return c != null && c.wasPressedThisFrame; }
     }
 }

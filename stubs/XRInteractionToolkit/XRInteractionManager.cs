@@ -70,7 +70,7 @@ namespace UnityEngine.XR.Interaction.Toolkit
         readonly List<XRBaseInteractable> m_Interactables = new List<XRBaseInteractable>();
 
         /// <summary>The manager in the scene, or a new one on a new GameObject when there is none.</summary>
-        public static XRInteractionManager FindOrCreate()
+        internal static XRInteractionManager FindOrCreate()
         {
             var manager = FindAnyObjectByType<XRInteractionManager>();
             return manager != null ? manager : new GameObject("XR Interaction Manager").AddComponent<XRInteractionManager>();
@@ -107,7 +107,7 @@ namespace UnityEngine.XR.Interaction.Toolkit
         {
             XRBaseInteractable want = null;
             var targets = interactor.validTargets;
-            if (interactor.allowHover && targets.Count > 0 && targets[0] is XRBaseInteractable first
+            if (targets.Count > 0 && targets[0] is XRBaseInteractable first
                 && first.isActiveAndEnabled && first.IsHoverableBy(interactor))
                 want = first;
             foreach (var hovered in interactor.interactablesHovered.ToArray())
@@ -115,7 +115,7 @@ namespace UnityEngine.XR.Interaction.Toolkit
             if (want != null && !interactor.interactablesHovered.Contains(want)) HoverEnter(interactor, want);
         }
 
-        public void HoverEnter(IXRHoverInteractor interactor, IXRHoverInteractable interactable)
+        void HoverEnter(IXRHoverInteractor interactor, IXRHoverInteractable interactable)
         {
             if (!(interactor is XRBaseInteractor i) || !(interactable is XRBaseInteractable x) || i.interactablesHovered.Contains(x)) return;
             i.interactablesHovered.Add(x);
@@ -132,7 +132,7 @@ namespace UnityEngine.XR.Interaction.Toolkit
             x.hoverExited.Invoke(args);
         }
 
-        public void SelectEnter(IXRSelectInteractor interactor, IXRSelectInteractable interactable)
+        internal void SelectEnter(IXRSelectInteractor interactor, IXRSelectInteractable interactable)
         {
             if (!(interactor is XRBaseInteractor i) || !(interactable is XRBaseInteractable x) || i.interactablesSelected.Contains(x)) return;
             // Single select mode: a grab taken by another hand is let go by the first.
@@ -145,7 +145,7 @@ namespace UnityEngine.XR.Interaction.Toolkit
             x.selectEntered.Invoke(args);
         }
 
-        public void SelectExit(IXRSelectInteractor interactor, IXRSelectInteractable interactable) => SelectExit(interactor, interactable, false);
+        internal void SelectExit(IXRSelectInteractor interactor, IXRSelectInteractable interactable) => SelectExit(interactor, interactable, false);
 
         void SelectExit(IXRSelectInteractor interactor, IXRSelectInteractable interactable, bool canceled)
         {
