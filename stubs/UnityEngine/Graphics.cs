@@ -361,8 +361,6 @@ namespace UnityEngine
 
         /// <summary>Particles emitted since the last Clear (they never age here), at most main.maxParticles.</summary>
         public int particleCount => m_Particles.Count;
-        /// <summary>Total particles ever emitted by Emit calls (stand-in extra, not capped).</summary>
-        public int emittedTotal { get; private set; }
         public bool isPlaying { get; private set; } = true; // main.playOnAwake defaults to true
 
         public void Play(bool withChildren = true) => isPlaying = true;
@@ -375,7 +373,6 @@ namespace UnityEngine
         public void Emit(EmitParams emitParams, int count)
         {
             if (count <= 0) return;
-            emittedTotal += count;
             var particle = new Particle { m_Emit = emitParams };
             for (int i = 0; i < count && m_Particles.Count < m_Main.maxParticles; i++) m_Particles.Add(particle);
         }
@@ -446,16 +443,15 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
 
-    /// <summary>Records nothing it could draw; counts the DrawMesh calls since the last Clear.</summary>
+    /// <summary>Records nothing; nothing is drawn.</summary>
     public class CommandBuffer : System.IDisposable
     {
         public string name { get; set; } = "";
-        public int drawMeshCount { get; private set; }
-        public void Clear() { drawMeshCount = 0; }
+        public void Clear() { }
         public void SetRenderTarget(RenderTexture rt) { }
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1) => drawMeshCount++;
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1) { }
         public void Release() => Clear();
         public void Dispose() => Release();
     }
