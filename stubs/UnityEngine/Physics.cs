@@ -169,7 +169,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A capsule along Y.</summary>
+    /// <summary>The rig's capsule along Y: keeps its sizes; nothing moves or collides it here.</summary>
     public class CharacterController : Collider
     {
         public float stepOffset { get; set; } = 0.3f;
