@@ -164,7 +164,8 @@ namespace BrameNix.CoasterCreator
 
 		static string ReadEntry(string path, string extension)
 		{
-			using (var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read))
+			using (var file = File.OpenRead(path))
+			using (var zip = new ZipArchive(file, ZipArchiveMode.Read))
 			{
 				foreach (var entry in zip.Entries)
 				{

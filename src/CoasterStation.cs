@@ -378,9 +378,9 @@ namespace BrameNix.CoasterCreator
             Add(platformRail, at, span);
             Add(walkwayRail, at, span);
 
-            // Example: span 0.155 and spacing 0.1 round to 2 gaps, which gives 3 posts including
+            // Example: span 0.155 and spacing 0.1 need 2 gaps, which gives 3 posts including
             // both ends.
-            var posts = Mathf.Max(2, Mathf.RoundToInt(span / railingPostSpacing) + 1);
+            var posts = Mathf.Max(2, Mathf.CeilToInt(span / railingPostSpacing) + 1);
 
             for (var post = 0; post < posts; post++)
             {

@@ -359,6 +359,8 @@ namespace BrameNix.CoasterCreator
             float level = Mathf.Min(point.y - Origin.y, LayerHeight(m_Layers - 2));
             int seed = FindLowerVoxel(point, level);
             if (seed < 0) return WaterResult.NoHole;
+            // A seed already under a lake at least this high has nothing left to fill.
+            if (m_WaterId[seed] != 0 && FindLake(m_WaterId[seed], out var wet) && wet.level >= level) return WaterResult.NoHole;
 
             if (!Fill(seed, level)) return WaterResult.Overflows;
 

@@ -90,6 +90,11 @@ namespace BrameNix.CoasterCreator
       m_Shadow = null;
       DestroySafely(m_Silhouette);
       DestroySafely(m_OverlayMaterial);
+      // With no snapshot to stand in for them, the casters cast their own shadows again.
+      if (m_Commands != null)
+        foreach (var r in casters)
+          if (r)
+            r.shadowCastingMode = ShadowCastingMode.On;
       m_Commands?.Release();
       m_Commands = null;
     }

@@ -193,9 +193,10 @@ namespace BrameNix.CoasterCreator
             Vector3 ahead = rig.forward;
             ahead.y = 0;
             // Looking straight up or down leaves almost no horizontal forward. The head's up
-            // vector then points the way the face is turned, so it stands in for forward.
+            // vector then points the way the face is turned when looking down, and away from it
+            // when looking up, so it (or its opposite) stands in for forward.
             if (ahead.sqrMagnitude < 0.0001f)
-                ahead = rig.up;
+                ahead = rig.forward.y > 0f ? -rig.up : rig.up;
             ahead.y = 0;
             ahead.Normalize();
 
@@ -562,7 +563,7 @@ namespace BrameNix.CoasterCreator
                 var entry = m_Saves[m_Selected];
                 string what = entry.IsTerrain ? "Replaces the terrain; your coaster stays." :
                     (CoasterFiles.HasScenery(entry.path) ? "Replaces your coaster and the terrain." : "Replaces your coaster; the terrain stays.");
-                m_LoadInfo.text = "Load \"" + entry.Name + "\"? " + what;
+                m_LoadInfo.text = "Load \"" + Escape(entry.Name) + "\"? " + what;
             }
 
             m_PrevButton.Interactable = m_LoadPageIndex > 0;

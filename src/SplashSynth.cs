@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.Audio;
 
@@ -48,14 +49,13 @@ namespace BrameNix.CoasterCreator
 
         public void Render(float[] output, int count)
         {
-            var hit = m_PendingHit;
+            // Taken and cleared in one step, so a hit that arrives in between is not wiped out.
+            var hit = Interlocked.Exchange(ref m_PendingHit, 0f);
 
             if (hit > 0f)
             {
                 // Consumed once per block, so a hit starts at the next block boundary rather than
                 // mid-block.
-                m_PendingHit = 0f;
-
                 m_Impact = Mathf.Max(m_Impact, hit);
                 m_Sweep = 1f;
                 m_Thump = Mathf.Max(m_Thump, hit);

@@ -36,6 +36,8 @@ namespace BrameNix.CoasterCreator
         private Matrix4x4[] m_LastPoses = new Matrix4x4[0];
         private bool m_LastClosed;
         private bool m_LastSmooth;
+        private float m_LastTangentScale;
+        private Matrix4x4 m_LastContainerPose;
 
         private readonly List<Transform> m_Knots = new List<Transform>();
         private float[] m_In = new float[0];
@@ -56,13 +58,16 @@ namespace BrameNix.CoasterCreator
 
         private bool AnchorsMoved()
         {
-            // A changed anchor count or toggled setting forces a rebuild even when no anchor
-            // moved.
-            if (m_LastPoses.Length != anchors.Length || m_LastClosed != closed || m_LastSmooth != smooth)
+            // A changed anchor count or setting, or a moved container, forces a rebuild even when
+            // no anchor moved.
+            if (m_LastPoses.Length != anchors.Length || m_LastClosed != closed || m_LastSmooth != smooth
+                || m_LastTangentScale != tangentScale || m_LastContainerPose != transform.localToWorldMatrix)
                 return true;
 
+            // A slot left empty keeps a zero pose, so an anchor cleared or destroyed since counts
+            // as moved.
             for (var a = 0; a < anchors.Length; a++)
-                if (anchors[a] != null && anchors[a].localToWorldMatrix != m_LastPoses[a])
+                if ((anchors[a] != null ? anchors[a].localToWorldMatrix : default) != m_LastPoses[a])
                     return true;
 
             return false;
@@ -111,6 +116,8 @@ namespace BrameNix.CoasterCreator
 
             m_LastClosed = closed;
             m_LastSmooth = smooth;
+            m_LastTangentScale = tangentScale;
+            m_LastContainerPose = transform.localToWorldMatrix;
 
             ComputeTangentLengths();
 

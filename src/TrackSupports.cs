@@ -270,10 +270,10 @@ namespace BrameNix.CoasterCreator
             HashSet<int> rebuild = new HashSet<int>(changed);
             if (!all)
             {
-                // A structure can sit as far from its track as the side offset plus the envelope,
-                // so a footprint within this reach of a changed curve's old or new bounds may now
-                // intersect it. Half a cell is added as a margin.
-                float reach = Mathf.Max(EnvelopeAbove, EnvelopeBelow) + sideOffset + k_Cell * 0.5f;
+                // A structure can sit as far from its track as the farthest side try (1.8 side
+                // offsets) plus the envelope, so a footprint within this reach of a changed
+                // curve's old or new bounds may now intersect it. Half a cell is added as a margin.
+                float reach = Mathf.Max(EnvelopeAbove, EnvelopeBelow) + sideOffset * 1.8f + k_Cell * 0.5f;
                 foreach (int curve in changed)
                 {
                     Bounds local = m_NewTrackBounds[curve];

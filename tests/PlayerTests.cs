@@ -201,6 +201,7 @@ namespace BrameNix.CoasterCreator.Tests
             game.Poke(MenuButton("Ground shadows"));
             Assert.False(s.groundShadow.enabled);
             Assert.True(overlay == null || !overlay.enabled);
+            Assert.All(s.groundShadow.casters, r => Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.On, r.shadowCastingMode));
             int renders = s.groundShadow.Renders;
             s.sun.transform.rotation = Quaternion.Euler(70f, 0f, 0f);
             game.Run(0.5f);

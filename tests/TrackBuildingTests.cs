@@ -115,6 +115,11 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.Equal(90f, SegmentConstraints.Heading(arrow.rotation), 1);
             Assert.Equal(arrow.position, Knot(game, 2), Near(0.001f));
             Release(game);
+
+            // An arrow destroyed elsewhere leaves the spline at once.
+            Object.Destroy(arrow.gameObject);
+            game.Step(2);
+            Assert.Equal(2, game.Scene.spline.Spline.Count);
         }
 
         [Fact]
