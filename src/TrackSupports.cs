@@ -93,6 +93,8 @@ namespace BrameNix.CoasterCreator
         private const int k_ConcreteSlot = 1;
         private const int k_WoodSlot = 2;
         private const float k_Cell = 0.1f;
+        // The later side tries reach this many side offsets out.
+        private const float k_FarSideReach = 1.8f;
 
         private readonly List<CurveData> m_Curves = new List<CurveData>();
         private readonly List<Sample> m_Samples = new List<Sample>();
@@ -270,10 +272,10 @@ namespace BrameNix.CoasterCreator
             HashSet<int> rebuild = new HashSet<int>(changed);
             if (!all)
             {
-                // A structure can sit as far from its track as the farthest side try (1.8 side
-                // offsets) plus the envelope, so a footprint within this reach of a changed
-                // curve's old or new bounds may now intersect it. Half a cell is added as a margin.
-                float reach = Mathf.Max(EnvelopeAbove, EnvelopeBelow) + sideOffset * 1.8f + k_Cell * 0.5f;
+                // A structure can sit as far from its track as the farthest side try plus the
+                // envelope, so a footprint within this reach of a changed curve's old or new bounds
+                // may now intersect it. Half a cell is added as a margin.
+                float reach = Mathf.Max(EnvelopeAbove, EnvelopeBelow) + sideOffset * k_FarSideReach + k_Cell * 0.5f;
                 foreach (int curve in changed)
                 {
                     Bounds local = m_NewTrackBounds[curve];
@@ -521,7 +523,7 @@ namespace BrameNix.CoasterCreator
                     else
                     {
                         float side = step2 % 2 == 1 ? outward : -outward;
-                        float reach = step2 <= 2 ? sideOffset : sideOffset * 1.8f;
+                        float reach = step2 <= 2 ? sideOffset : sideOffset * k_FarSideReach;
                         placed = inverted
                             ? TryColumnOver(frame, spine, back, SpineHalfWidth, SpineHalfHeight, side, reach, builder)
                             : TryColumnBeside(frame, spine, SpineHalfWidth, side, reach, builder);

@@ -116,7 +116,7 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.Equal(arrow.position, Knot(game, 2), Near(0.001f));
             Release(game);
 
-            // An arrow destroyed elsewhere leaves the spline at once.
+            // An arrow destroyed elsewhere leaves the spline once it is gone.
             Object.Destroy(arrow.gameObject);
             game.Step(2);
             Assert.Equal(2, game.Scene.spline.Spline.Count);
