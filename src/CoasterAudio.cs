@@ -75,7 +75,7 @@ namespace BrameNix.CoasterCreator
             var paused = FocusPause.IsPaused || Time.timeScale <= 0f;
             // Every distance and speed is multiplied by 16 before it reaches the synthesisers, so
             // the train's units turn into the scale they work in.
-            var speed = paused || !train.IsRunning ? 0f : train.Velocity * 16f;
+            var speed = paused || !train.IsRunning ? 0f : train.Velocity * SegmentTypes.ModelScale;
             var ear = m_Listener != null ? m_Listener.transform.position : Vector3.zero;
             // Distances are measured in the listener's own scale, so that a scaled rig
             // hears the train as it would at full size.
@@ -108,8 +108,8 @@ namespace BrameNix.CoasterCreator
         int UpdateAxles(TrackTrain train, List<Transform> cars, Vector3 ear, float rigScale)
         {
             // Car and bogie spacing at the scale the synthesiser works in.
-            var spacing = train.carSpacing * 16f;
-            var bogie = train.bogieSpacing * 16f;
+            var spacing = train.carSpacing * SegmentTypes.ModelScale;
+            var bogie = train.bogieSpacing * SegmentTypes.ModelScale;
             var count = 0;
             var nearest = 0;
             var nearestDistance = float.MaxValue;

@@ -205,9 +205,9 @@ namespace BrameNix.CoasterCreator
                 var mesh = builder.connector.GetComponent<MeshFilter>().sharedMesh;
                 if (mesh != null)
                     trackTriangles = TriangleCount(mesh);
-                // Each frame counts as 16 m at full size, so 10 frames show as "160 m full-size".
+                // Each metre of track counts as 16 m at full size, so 10 m shows as "160 m full-size".
                 track = builder.anchors.Count + " pieces, "
-                    + (frames != null ? (frames.Length * 16f).ToString("0") + " m full-size" : "?")
+                    + (frames != null ? (frames.Length * SegmentTypes.ModelScale).ToString("0") + " m full-size" : "?")
                     + ", " + CoasterTypes.Get(builder.coasterType).name.ToLower();
             }
             // Hidden supports count as zero triangles, whatever their last mesh held.

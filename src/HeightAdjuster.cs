@@ -276,7 +276,7 @@ namespace BrameNix.CoasterCreator
         /// One sixteenth of standing height, the same ratio as RealScale (0.0625) and the ×16 in
         /// the "full-size" label.
         /// </summary>
-        float RealScaleEyeHeight => m_StandingEyeHeight / 16f;
+        float RealScaleEyeHeight => m_StandingEyeHeight / SegmentTypes.ModelScale;
 
         public static float RealScale => 0.0625f;
 
@@ -364,7 +364,7 @@ namespace BrameNix.CoasterCreator
             else
                 label = height.ToString(height < 0.6f ? "0.000" : "0.00") + " m";
 
-            string fullSize = (height * 16f).ToString("0.0") + " m full-size";
+            string fullSize = (height * SegmentTypes.ModelScale).ToString("0.0") + " m full-size";
 
             string quip = height < m_StandingEyeHeight - 0.0001f
                 ? "shrink to 1:" + (m_StandingEyeHeight / height).ToString("0.0")

@@ -265,9 +265,9 @@ namespace BrameNix.CoasterCreator
 
             // Both speed and height are multiplied by 16 before display; 3.6 turns metres per
             // second into km/h.
-            m_Now[0] = Mathf.Abs(train.Velocity) * 16f * 3.6f;
+            m_Now[0] = Mathf.Abs(train.Velocity) * SegmentTypes.ModelScale * 3.6f;
             // Heights below the station read as zero rather than negative.
-            m_Now[1] = Mathf.Max(0f, (seat.y - zero) * 16f);
+            m_Now[1] = Mathf.Max(0f, (seat.y - zero) * SegmentTypes.ModelScale);
             m_Now[2] = felt.y;
             m_Now[3] = felt.x;
             m_Now[4] = felt.z;

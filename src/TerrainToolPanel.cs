@@ -287,7 +287,7 @@ namespace BrameNix.CoasterCreator
 
             // The size slider reads in meters across, at 16x, with finer steps
             // at the small end.
-            float meters = brush.radius * 2f * 16f;
+            float meters = brush.radius * 2f * SegmentTypes.ModelScale;
             ShowSlider(m_Size,
                 Mathf.Sqrt(Mathf.InverseLerp(brush.radiusRange.x, brush.radiusRange.y, brush.radius)),
                 meters.ToString("0") + " m");

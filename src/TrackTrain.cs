@@ -27,7 +27,7 @@ namespace BrameNix.CoasterCreator
 
         [Header("Physics")]
         [Tooltip("Gravity in m/s². The track is roughly a 1:16 model, so 9.81 / 16 makes the motion look full-size.")]
-        public float gravity = 9.81f / 16.0f;
+        public float gravity = 9.81f / SegmentTypes.ModelScale;
         [Tooltip("Rolling resistance coefficient (fraction of the train's weight). Real coasters are around 0.01 to 0.03.")]
         [Range(0.0f, 0.2f)]
         public float rollingResistance = 0.015f;
@@ -400,8 +400,8 @@ namespace BrameNix.CoasterCreator
                 var segment = SegmentAt(m_Distance - i * carSpacing, length);
                 // Segment speeds and forces are given at full size and divided by 16 to match the
                 // 1:16 model scale, the same way gravity is scaled.
-                float targetSpeed = segment.speed / 16.0f;
-                float offset = segment.force / 16.0f * deltaTime * weight;
+                float targetSpeed = segment.speed / SegmentTypes.ModelScale;
+                float offset = segment.force / SegmentTypes.ModelScale * deltaTime * weight;
 
                 switch (segment.type)
                 {
@@ -450,7 +450,7 @@ namespace BrameNix.CoasterCreator
         // at the parking spot, where it waits between runs.
         float ApplyStation(bool closed, float velocity, float deltaTime)
         {
-            const float scale = 16.0f;
+            const float scale = SegmentTypes.ModelScale;
             float progress = stationForce / scale * deltaTime;
             float stationLength = StationLength;
             switch (m_Phase)

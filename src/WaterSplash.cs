@@ -39,7 +39,7 @@ namespace BrameNix.CoasterCreator
         /// Ratio between the model's size and full size: speeds are multiplied by it, and lengths
         /// and gravity divided by it.
         /// </summary>
-        static float Scale => 16f;
+        static float Scale => SegmentTypes.ModelScale;
 
         static Color Tint(WaterType type)
         {
