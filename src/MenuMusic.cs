@@ -58,7 +58,7 @@ namespace BrameNix.CoasterCreator
             m_Level = Mathf.MoveTowards(m_Level, target, time > 0f ? Time.unscaledDeltaTime / time : 1f);
 
             // Squaring the level shapes the fade: halfway through, the volume is 0.25 of full.
-            m_Source.volume = m_Level * m_Level * volume * GameSettings.MusicVolume / 10f;
+            m_Source.volume = m_Level * m_Level * volume * GameSettings.MusicVolume / GameSettings.MaxVolume;
 
             if (m_Level > 0f)
             {

@@ -59,7 +59,7 @@ namespace BrameNix.CoasterCreator
 
             // The effects volume runs from 0 to 10 and sets the global listener volume, so 7 gives
             // 0.7; music volume is not applied here.
-            AudioListener.volume = GameSettings.SfxVolume / 10f;
+            AudioListener.volume = GameSettings.SfxVolume / (float)GameSettings.MaxVolume;
         }
     }
 }

@@ -24,10 +24,10 @@ namespace BrameNix.CoasterCreator
             public float length;
             public float twist;
             public int version;
-            public readonly DistanceToInterpolation[] lengths = new DistanceToInterpolation[30];
-            public readonly float3[] untwisted = new float3[16];
-            public readonly float3[] tangents = new float3[16];
-            public readonly float3[] normals = new float3[16];
+            public readonly DistanceToInterpolation[] lengths = new DistanceToInterpolation[k_LengthResolution];
+            public readonly float3[] untwisted = new float3[k_Normals];
+            public readonly float3[] tangents = new float3[k_Normals];
+            public readonly float3[] normals = new float3[k_Normals];
         }
 
         readonly List<Curve> m_Curves = new List<Curve>();
@@ -39,7 +39,7 @@ namespace BrameNix.CoasterCreator
 
         [Tooltip("Ease the banking in and out across the arrows, instead of rolling at a steady rate between each pair.")]
         public bool smoothRoll = true;
-        readonly float3[] m_Scratch = new float3[16];
+        readonly float3[] m_Scratch = new float3[k_Normals];
         bool m_LastSmoothRoll;
 
         public int CurveCount => m_Curves.Count;
