@@ -346,10 +346,10 @@ namespace BrameNix.CoasterCreator
 
             const float nameHeight = 0.065f;
             // Five rows of keys, each with its gap.
-            const float keyRow = 0.053599995f;
+            const float keyRow = (width + HologramKeyboard.KeyGap) / 10f;
             // Each key row includes its gap, and the last row has no gap below it. Example: 5 ×
             // 0.0536 − 0.006 = 0.262 m.
-            float keyboardHeight = 5 * keyRow - 0.006f;
+            float keyboardHeight = 5 * keyRow - HologramKeyboard.KeyGap;
 
             // What to save, the name box with what it'll do to it, the keyboard, then Cancel and Save.
             float contentHeight = buttonHeight + gap + nameHeight + gap * 0.5f + textHeight * 1.4f + gap + keyboardHeight + gap + buttonHeight;
@@ -382,7 +382,7 @@ namespace BrameNix.CoasterCreator
             m_NameHint.color = new Color(0.75f, 0.9f, 1);
             top -= textHeight * 1.4f + gap;
 
-            m_Keyboard = new HologramKeyboard(m_SavePage, top, width, textHeight, buttonLayer, tileMaterial, activeTileMaterial, 24);
+            m_Keyboard = new HologramKeyboard(m_SavePage, top, width, textHeight, buttonLayer, tileMaterial, activeTileMaterial, CoasterFiles.MaxNameLength);
             m_Keyboard.Changed += RefreshNameHint;
             top -= m_Keyboard.Height + gap;
 
@@ -648,8 +648,8 @@ namespace BrameNix.CoasterCreator
         void BuildSettingsPage()
         {
             string[] tabs = { "Accessibility", "Controls", "Audio", "Advanced" };
-            float hint = textHeight * 0.85f * 3.6f;
-            float contentHeight = buttonHeight + gap + k_SettingsRows * (k_SettingsRow + gap) + hint + gap + buttonHeight;
+            float hintHeight = textHeight * 0.85f * 3.6f;
+            float contentHeight = buttonHeight + gap + k_SettingsRows * (k_SettingsRow + gap) + hintHeight + gap + buttonHeight;
             m_SettingsPage = CreatePage("Settings", "Settings", k_SettingsWidth, contentHeight, out float top);
 
             const float tabGap = 0.01f;
@@ -672,30 +672,30 @@ namespace BrameNix.CoasterCreator
             top -= buttonHeight + gap;
 
             // Where each tab's hint starts, below its rows.
-            float rowsHeight = top - k_SettingsRows * (k_SettingsRow + gap);
+            float hintTop = top - k_SettingsRows * (k_SettingsRow + gap);
 
             var page = m_SettingsTabs[0];
             AddChoiceRow(page, 0, top, "Ride vignette", GameSettings.RideVignetteLevels, () => GameSettings.RideVignette, v => GameSettings.RideVignette = v);
             // Each choice row maps a setting to a button index. Here 0 is Off and 1 is On.
             AddChoiceRow(page, 1, top, "Moving vignette", new[] { "Off", "On" }, () => GameSettings.MoveVignette ? 1 : 0, v => GameSettings.MoveVignette = v == 1);
-            AddHint(page, rowsHeight, hint, "Vignettes darken the edges of your view to ease motion sickness. The ride vignette grows stronger on drops, hills and tight turns. The moving vignette shows while you move or turn with the sticks.");
+            AddHint(page, hintTop, hintHeight, "Vignettes darken the edges of your view to ease motion sickness. The ride vignette grows stronger on drops, hills and tight turns. The moving vignette shows while you move or turn with the sticks.");
 
             page = m_SettingsTabs[1];
             // Button indices are cast straight to TurnStyle, so this order must match that enum's
             // values.
             AddChoiceRow(page, 0, top, "Turning", new[] { "Snap 30°", "Snap 45°", "Snap 90°", "Smooth" }, () => (int)GameSettings.Turn, v => GameSettings.Turn = (TurnStyle)v);
-            AddHint(page, rowsHeight, hint, "How the right stick turns you. Snap turns jump a set angle at a time, which most people find more comfortable. Smooth turning turns you steadily while the stick is held.");
+            AddHint(page, hintTop, hintHeight, "How the right stick turns you. Snap turns jump a set angle at a time, which most people find more comfortable. Smooth turning turns you steadily while the stick is held.");
 
             page = m_SettingsTabs[2];
             // Volume runs in whole steps from 0 to 10, shown as tens of percent. The can-down and
             // can-up checks keep it within that range.
             AddStepperRow(page, 0, top, "Music", () => (GameSettings.MusicVolume * 10) + "%",
                 () => GameSettings.MusicVolume > 0, () => GameSettings.MusicVolume--,
-                () => GameSettings.MusicVolume < 10, () => GameSettings.MusicVolume++);
+                () => GameSettings.MusicVolume < GameSettings.MaxVolume, () => GameSettings.MusicVolume++);
             AddStepperRow(page, 1, top, "Sound effects", () => (GameSettings.SfxVolume * 10) + "%",
                 () => GameSettings.SfxVolume > 0, () => GameSettings.SfxVolume--,
-                () => GameSettings.SfxVolume < 10, () => GameSettings.SfxVolume++);
-            AddHint(page, rowsHeight, hint, "Sound effects are the train, the wind, the brakes and the launches.\nNow playing: \"For The Future\" by tinroof_tunes.");
+                () => GameSettings.SfxVolume < GameSettings.MaxVolume, () => GameSettings.SfxVolume++);
+            AddHint(page, hintTop, hintHeight, "Sound effects are the train, the wind, the brakes and the launches.\nNow playing: \"For The Future\" by tinroof_tunes.");
 
             page = m_SettingsTabs[3];
             // The order is reversed here, with On at index 0, so get and set both invert.
@@ -704,10 +704,10 @@ namespace BrameNix.CoasterCreator
                 () => builder == null || builder.Smoothing ? 0 : 1,
                 v => { if (builder != null) builder.SetSmoothing(v == 0); RefreshSettings(); });
             AddActionRow(page, 2, top, "All settings", "Reset to defaults", () => { GameSettings.ResetAll(); SetStatus("Settings reset to defaults"); });
-            AddHint(page, rowsHeight, hint, "Track limits off: any piece can bend any way, and wooden coasters can be as steep, banked or inverted as steel. Turning them back on reshapes track that breaks them. Smoothing evens out the bends and banking across the arrows, for smoother forces. It's saved with each coaster.");
+            AddHint(page, hintTop, hintHeight, "Track limits off: any piece can bend any way, and wooden coasters can be as steep, banked or inverted as steel. Turning them back on reshapes track that breaks them. Smoothing evens out the bends and banking across the arrows, for smoother forces. It's saved with each coaster.");
 
             float backWidth = 0.2f;
-            CreateButton(m_SettingsPage, "Back", new Vector2(-k_SettingsWidth / 2 + backWidth / 2, rowsHeight - hint - gap - buttonHeight / 2),
+            CreateButton(m_SettingsPage, "Back", new Vector2(-k_SettingsWidth / 2 + backWidth / 2, hintTop - hintHeight - gap - buttonHeight / 2),
                 backWidth, () => ShowPage(m_MainPage));
 
             // Subscribed once, here, and removed in OnDestroy.
