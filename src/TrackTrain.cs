@@ -357,11 +357,11 @@ namespace BrameNix.CoasterCreator
             // Curve i spans [m_CurveEnds[i-1], m_CurveEnds[i]) on the unscaled spline.
             if (m_Connector == null)
                 m_Connector = track.GetComponent<TrackSplineConnector>();
-            int knots = m_Frames.CurveCount;
+            int curveCount = m_Frames.CurveCount;
             m_CurveEnds.Clear();
             m_CurveSettings.Clear();
             float accum = 0.0f;
-            for (int i = 0; i < knots; i++)
+            for (int i = 0; i < curveCount; i++)
             {
                 accum += m_Frames.CurveLength(i);
                 m_CurveEnds.Add(accum);
@@ -456,7 +456,7 @@ namespace BrameNix.CoasterCreator
             switch (m_Phase)
             {
                 case StationPhase.Leaving:
-                    float leaveSpeed = (station != null ? station.exitSpeed : 5.0f) / scale;
+                    float leaveSpeed = (station != null ? station.exitSpeed : CoasterStation.ExitSpeedRange.defaultValue) / scale;
                     velocity = Mathf.MoveTowards(velocity, leaveSpeed, progress);
                     // Leaving ends only once the last car's tail has cleared the station end, so
                     // the tires keep pushing until the whole train is out.
@@ -474,7 +474,7 @@ namespace BrameNix.CoasterCreator
                     break;
 
                 case StationPhase.Arriving:
-                    float entrySpeed = (station != null ? station.entrySpeed : 4.0f) / scale;
+                    float entrySpeed = (station != null ? station.entrySpeed : CoasterStation.EntrySpeedRange.defaultValue) / scale;
                     float remaining = StartDistance - m_Distance;
                     // This is the speed from which a constant deceleration of stoppingForce/16
                     // stops the train exactly at StartDistance: v = sqrt(2·a·d). With the defaults
