@@ -310,8 +310,8 @@ namespace BrameNix.CoasterCreator
             m_Combined.Clear();
             // Selecting slot 2 and then slot 0 appears to ensure all three submeshes exist, even
             // when no wood is present, so the renderer's three materials keep their slots.
-            m_Combined.Submesh = 2;
-            m_Combined.Submesh = 0;
+            m_Combined.Submesh = k_WoodSlot;
+            m_Combined.Submesh = k_SteelSlot;
             int blocked = 0;
             foreach (CurveData c in m_Curves)
             {
@@ -494,8 +494,8 @@ namespace BrameNix.CoasterCreator
             int count = Mathf.Max(1, Mathf.RoundToInt(length / columnSpacing));
             float step = length / count;
             float spineDrop = trackMesh.spineDrop;
-            float SpineHalfHeight = trackMesh.spineHeight * 0.5f;
-            float SpineHalfWidth = trackMesh.spineWidth * 0.5f;
+            float spineHalfHeight = trackMesh.spineHeight * 0.5f;
+            float spineHalfWidth = trackMesh.spineWidth * 0.5f;
             bool inverted = Inverted;
 
             for (int i = 0; i < count; i++)
@@ -514,23 +514,23 @@ namespace BrameNix.CoasterCreator
                 bool placed = false;
                 // Stand under the track when its underside faces down, then out to either side,
                 // reaching farther on the later tries.
-                for (int step2 = onBottom ? 0 : 1; step2 < 5 && !placed; step2++)
+                for (int attempt = onBottom ? 0 : 1; attempt < 5 && !placed; attempt++)
                 {
-                    if (step2 == 0)
+                    if (attempt == 0)
                     {
-                        placed = TryColumnUnder(frame, spine, back, SpineHalfHeight, builder);
+                        placed = TryColumnUnder(frame, spine, back, spineHalfHeight, builder);
                     }
                     else
                     {
-                        float side = step2 % 2 == 1 ? outward : -outward;
-                        float reach = step2 <= 2 ? sideOffset : sideOffset * k_FarSideReach;
+                        float side = attempt % 2 == 1 ? outward : -outward;
+                        float reach = attempt <= 2 ? sideOffset : sideOffset * k_FarSideReach;
                         placed = inverted
-                            ? TryColumnOver(frame, spine, back, SpineHalfWidth, SpineHalfHeight, side, reach, builder)
-                            : TryColumnBeside(frame, spine, SpineHalfWidth, side, reach, builder);
+                            ? TryColumnOver(frame, spine, back, spineHalfWidth, spineHalfHeight, side, reach, builder)
+                            : TryColumnBeside(frame, spine, spineHalfWidth, side, reach, builder);
                     }
                     // Counted as blocked once, when the first try fails; later tries may still
                     // place the column.
-                    if (!placed && step2 == (onBottom ? 0 : 1)) m_Current.blocked++;
+                    if (!placed && attempt == (onBottom ? 0 : 1)) m_Current.blocked++;
                 }
             }
         }
@@ -665,23 +665,23 @@ namespace BrameNix.CoasterCreator
                 flatSide = flatSide.sqrMagnitude > 1e-6f ? flatSide.normalized : frame.right;
 
                 Bent bent = new Bent();
-                Vector3 ledgerTop = frame.position - frame.up * (drop + ledgerSize * 0.5f);
+                Vector3 ledgerCenter = frame.position - frame.up * (drop + ledgerSize * 0.5f);
                 Vector3 ledgerEnd = frame.right * (halfTie + ledgerOverhang);
                 // Below 12 mm of height no bent is built, and the chain of braces between bents is
                 // broken.
-                if (ledgerTop.y - GroundAt(ledgerTop) < 0.012f)
+                if (ledgerCenter.y - GroundAt(ledgerCenter) < 0.012f)
                 {
                     prev = null;    // the rail has dipped into the ground; nothing stands here
                     continue;
                 }
 
                 builder.Submesh = k_WoodSlot;
-                AddBeam(builder, ledgerTop - ledgerEnd, ledgerTop + ledgerEnd, postSize, ledgerSize, frame.up);
+                AddBeam(builder, ledgerCenter - ledgerEnd, ledgerCenter + ledgerEnd, postSize, ledgerSize, frame.up);
 
                 // Posts stand under the tie ends and splay outward toward the ground.
-                Vector3 leftLedgerTop = ledgerTop - frame.up * (ledgerSize * 0.5f);
-                bent.leftTop = leftLedgerTop - frame.right * halfTie;
-                bent.rightTop = leftLedgerTop + frame.right * halfTie;
+                Vector3 ledgerBottom = ledgerCenter - frame.up * (ledgerSize * 0.5f);
+                bent.leftTop = ledgerBottom - frame.right * halfTie;
+                bent.rightTop = ledgerBottom + frame.right * halfTie;
                 bent.hasLeft = TryPost(bent.leftTop, -flatSide, out bent.leftBottom);
                 bent.hasRight = TryPost(bent.rightTop, flatSide, out bent.rightBottom);
                 if (bent.hasLeft) AddPost(builder, bent.leftTop, bent.leftBottom, frame.forward);
@@ -861,8 +861,8 @@ namespace BrameNix.CoasterCreator
             int sides, bool capTop)
         {
             Vector3 axis = (top - bottom).normalized;
-            // The helper axis is switched when the column is nearly vertical along y... actually
-            // when it is not, so the cross product never degenerates.
+            // The helper axis is up, or right when the column is nearly vertical, so the cross
+            // product never degenerates.
             Vector3 basisA = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
             Vector3 basisB = Vector3.Cross(axis, basisA);
 
