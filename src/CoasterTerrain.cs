@@ -123,7 +123,7 @@ namespace BrameNix.CoasterCreator
             m_Filled.Clear();
             m_FillQueue.Clear();
 
-            int layer, x, y, z;
+            int layer, x, z;
             Coordinates(seed, out x, out layer, out z);
             if (m_Density[seed] > 0f || LayerHeight(layer) >= level) return false;
 
@@ -250,10 +250,10 @@ namespace BrameNix.CoasterCreator
 
         private void BuildWater()
         {
-            int resolution = m_Density.Length;
-            m_WaterId = new int[resolution];
-            m_PreviousWaterId = new int[resolution];
-            m_FillStamp = new int[resolution];
+            int voxelCount = m_Density.Length;
+            m_WaterId = new int[voxelCount];
+            m_PreviousWaterId = new int[voxelCount];
+            m_FillStamp = new int[voxelCount];
 
             m_WaterTriangles = new List<int>[k_WaterTypes];
             for (int i = 0; i < k_WaterTypes; i++)
@@ -974,7 +974,7 @@ namespace BrameNix.CoasterCreator
         public void Clear()
         {
             // Any stroke in progress is dropped without an undo step.
-            if (m_Stroking) m_Stroking = false;
+            m_Stroking = false;
             m_Water.Clear();
             FillFlat();
             MarkDirty(0, 0, cells, cells);
@@ -997,7 +997,7 @@ namespace BrameNix.CoasterCreator
                         int entry = Index(x, y, z);
                         m_Density[entry] = ClampVoxel(y, density(world));
                         var type = ground != null ? ground(world) : default(GroundType);
-                        for (int c = 0; c < 4; c++)
+                        for (int c = 0; c < k_PaintChannels; c++)
                             m_Paint[entry * k_PaintChannels + c] = (int)type == c + 1 ? (byte)255 : (byte)0;
                     }
 
@@ -1047,12 +1047,12 @@ namespace BrameNix.CoasterCreator
 
             // A chunk's mesh reads one block past its own range on the low side, so an edit on a
             // chunk edge changes the neighbouring chunk as well.
-            int minChunk = Mathf.Clamp((x0 - 1) / chunkCells, 0, m_ChunksPerSide - 1);
-            int maxChunk = Mathf.Clamp((x1 + 1) / chunkCells, 0, m_ChunksPerSide - 1);
+            int minCol = Mathf.Clamp((x0 - 1) / chunkCells, 0, m_ChunksPerSide - 1);
+            int maxCol = Mathf.Clamp((x1 + 1) / chunkCells, 0, m_ChunksPerSide - 1);
             int minRow = Mathf.Clamp((z0 - 1) / chunkCells, 0, m_ChunksPerSide - 1);
             int maxRow = Mathf.Clamp((z1 + 1) / chunkCells, 0, m_ChunksPerSide - 1);
             for (int row = minRow; row <= maxRow; row++)
-                for (int col = minChunk; col <= maxChunk; col++)
+                for (int col = minCol; col <= maxCol; col++)
                 {
                     var chunk = m_Chunks[row * m_ChunksPerSide + col];
                     chunk.meshDirty = true;
@@ -1132,7 +1132,7 @@ namespace BrameNix.CoasterCreator
         private void LoadWater(WaterSave[] saves, bool heightmap)
         {
             m_Water.Clear();
-            System.Array.Clear(m_WaterId, 0, m_WaterId.Length);
+            Array.Clear(m_WaterId, 0, m_WaterId.Length);
             if (saves == null) return;
 
             float half = size * 0.5f;
@@ -1144,13 +1144,13 @@ namespace BrameNix.CoasterCreator
 
                 // Heightmap saves have no seed height to go by, so the seed is taken half a voxel
                 // below the lake's level.
-                float depth = heightmap ? level - Spacing * 0.5f : save.y;
+                float seedY = heightmap ? level - Spacing * 0.5f : save.y;
                 WaterType type;
                 m_Water.Add(new WaterBody
                 {
                     id = m_NextWaterId++,
                     x = Mathf.Clamp(Mathf.RoundToInt((save.x + half) / Spacing), 0, cells),
-                    y = Mathf.Clamp(Mathf.FloorToInt((depth - heightLimits.x) / Spacing), 1, m_Layers - 2),
+                    y = Mathf.Clamp(Mathf.FloorToInt((seedY - heightLimits.x) / Spacing), 1, m_Layers - 2),
                     z = Mathf.Clamp(Mathf.RoundToInt((save.z + half) / Spacing), 0, cells),
                     level = level,
                     type = Enum.TryParse(save.type, out type) ? type : WaterType.Clear,
@@ -1512,12 +1512,12 @@ namespace BrameNix.CoasterCreator
             m_WaterDepths.Clear();
             foreach (var group in m_WaterTriangles) group.Clear();
             float spacing = Spacing, half = size * 0.5f;
-            int surface = Resolution;
+            int resolution = Resolution;
 
-            if (m_WaterNear == null || m_WaterNear.Length != surface * surface)
+            if (m_WaterNear == null || m_WaterNear.Length != resolution * resolution)
             {
-                m_WaterNear = new bool[surface * surface];
-                m_ColumnDepth = new float[surface * surface];
+                m_WaterNear = new bool[resolution * resolution];
+                m_ColumnDepth = new float[resolution * resolution];
             }
 
             foreach (var body in m_Water)
@@ -1532,17 +1532,17 @@ namespace BrameNix.CoasterCreator
                 // column's ground.
                 Array.Clear(m_WaterNear, 0, m_WaterNear.Length);
                 m_FillQueue.Clear();
-                for (int vz = 0; vz < surface; vz++)
-                    for (int vx = 0; vx < surface; vx++)
+                for (int vz = 0; vz < resolution; vz++)
+                    for (int vx = 0; vx < resolution; vx++)
                     {
-                        int column2 = vz * surface + vx;
+                        int column = vz * resolution + vx;
                         // How deep this lake stands over each column, measured from its surface
                         // height down.
-                        m_ColumnDepth[column2] = body.level - ColumnGround(vx, vz, surfaceLayer);
+                        m_ColumnDepth[column] = body.level - ColumnGround(vx, vz, surfaceLayer);
                         if (m_WaterId[Index(vx, layer, vz)] == body.id)
                         {
-                            m_WaterNear[column2] = true;
-                            m_FillQueue.Enqueue(column2);
+                            m_WaterNear[column] = true;
+                            m_FillQueue.Enqueue(column);
                         }
                     }
 
@@ -1550,12 +1550,12 @@ namespace BrameNix.CoasterCreator
                 // the surface reaches the shore.
                 while (m_FillQueue.Count > 0)
                 {
-                    int column2 = m_FillQueue.Dequeue();
-                    int vx = column2 % surface, vz = column2 / surface;
-                    for (int dz = Mathf.Max(0, vz - 1); dz <= Mathf.Min(surface - 1, vz + 1); dz++)
-                        for (int dx = Mathf.Max(0, vx - 1); dx <= Mathf.Min(surface - 1, vx + 1); dx++)
+                    int column = m_FillQueue.Dequeue();
+                    int vx = column % resolution, vz = column / resolution;
+                    for (int dz = Mathf.Max(0, vz - 1); dz <= Mathf.Min(resolution - 1, vz + 1); dz++)
+                        for (int dx = Mathf.Max(0, vx - 1); dx <= Mathf.Min(resolution - 1, vx + 1); dx++)
                         {
-                            int neighbour = dz * surface + dx;
+                            int neighbour = dz * resolution + dx;
                             // Spreading stops at columns whose ground is at or above the level.
                             if (m_WaterNear[neighbour] || m_ColumnDepth[neighbour] <= 0f) continue;
                             m_WaterNear[neighbour] = true;
@@ -1568,8 +1568,8 @@ namespace BrameNix.CoasterCreator
                 for (int dz = 0; dz < cells; dz++)
                     for (int dx = 0; dx < cells; dx++)
                     {
-                        int i = dz * surface + dx;
-                        int i2 = i + surface;
+                        int i = dz * resolution + dx;
+                        int i2 = i + resolution;
                         if (!m_WaterNear[i] && !m_WaterNear[i + 1] && !m_WaterNear[i2] && !m_WaterNear[i2 + 1]) continue;
                         int start = m_WaterVertices.Count;
                         float d0 = AddWaterVertex(dx, dz, body.level, surfaceLayer, spacing, half);
