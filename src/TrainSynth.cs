@@ -163,19 +163,19 @@ namespace BrameNix.CoasterCreator
             var direct = wooden ? 0.4f : 0.3f;
             var rolling = wooden ? k_WoodenRolling : k_SteelRolling;
             // The clamp keeps reads inside the fixed axle arrays even if axles is set too high.
-            var sum = Mathf.Min(axles, MaxAxles);
+            var axleCount = Mathf.Min(axles, MaxAxles);
 
             // How many cars are on the brakes.
             var braking = Mathf.Clamp(Mathf.RoundToInt(brakeShare * cars), 0, cars);
 
             // The load on the car bodies, from the vertical G and never negative.
-            var verticalG = Mathf.Max(this.verticalG, 0f) * 0.25f;
+            var targetLoad = Mathf.Max(verticalG, 0f) * 0.25f;
 
-            var low = 0f;
-            var sleeper = 0f;
-            var body = 0f;
-            var fin = 0f;
-            var lift = 0f;
+            var rollingGain = 0f;
+            var rumbleGain = 0f;
+            var buzzGain = 0f;
+            var frictionGain = 0f;
+            var whineGain = 0f;
             for (var i = 0; i < count; i++)
             {
                 var velocity = Mathf.Lerp(from, to, (i + 1f) / count);
@@ -190,13 +190,13 @@ namespace BrameNix.CoasterCreator
                     // at rest.
                     m_Contact.Set(Mathf.Max(speed, 0.5f) / wheelTravel, 0.707f, m_SampleRate);
                     m_FinContact.Set(Mathf.Max(speed, 0.3f) / 1e-2f, 0.707f, m_SampleRate);
-                    low = Mathf.Sqrt(speed / 30f) * rollingLevel * rolling;
+                    rollingGain = Mathf.Sqrt(speed / 30f) * rollingLevel * rolling;
 
-                    var blockTime = 32 * dt;
+                    var blockTime = k_Block * dt;
                     // The load eases in over about 0.1 s, with the blend worked out per block.
-                    m_Load = Mathf.Lerp(m_Load, verticalG, 1f - Mathf.Exp(-blockTime / 0.1f));
+                    m_Load = Mathf.Lerp(m_Load, targetLoad, 1f - Mathf.Exp(-blockTime / 0.1f));
                     m_Body.Set(90f - m_Load * 35f, 1.2f, m_SampleRate);
-                    sleeper = (0.08f + Mathf.Pow(m_Load, 1.3f)) * Mathf.Clamp01(speed / 8f)
+                    rumbleGain = (0.08f + Mathf.Pow(m_Load, 1.3f)) * Mathf.Clamp01(speed / 8f)
                               * rumbleLevel * k_Rumble;
 
                     // A clunk when the launch engages from rest.
@@ -217,16 +217,16 @@ namespace BrameNix.CoasterCreator
 
                     // The motor drive, for the launch and for the magnetic brakes, which
                     // a wooden coaster does not have.
-                    var brakesAt = wooden ? 0f : 0.5f * (0.2f + k_Launch * Mathf.Clamp01(speed / 22f)) * m_Brakes.value;
-                    var launchAt = 0.5f * (0.2f + k_Launch * m_LaunchProgress)
+                    var brakesAt = wooden ? 0f : 0.5f * (0.2f + 0.8f * Mathf.Clamp01(speed / 22f)) * m_Brakes.value;
+                    var launchAt = 0.5f * (0.2f + 0.8f * m_LaunchProgress)
                                    * (launching ? 1f : 0.3f) * m_Launch.value;
                     var launchFactor = launchLevel * k_Launch;
                     var brakesFactor = brakesLevel * k_MagneticBrakes;
-                    lift = launchAt * launchFactor + brakesAt * brakesFactor;
+                    whineGain = launchAt * launchFactor + brakesAt * brakesFactor;
 
                     // The buzz follows whatever is running.
-                    body = m_Launch.value * launchFactor + (wooden ? 0f : m_Brakes.value * brakesFactor);
-                    fin = wooden ? m_Brakes.value * brakesLevel * k_Friction : 0f;
+                    buzzGain = m_Launch.value * launchFactor + (wooden ? 0f : m_Brakes.value * brakesFactor);
+                    frictionGain = wooden ? m_Brakes.value * brakesLevel * k_Friction : 0f;
                     m_MotorPitch = pitch;
                 }
 
@@ -235,10 +235,10 @@ namespace BrameNix.CoasterCreator
                 // Each wheel pair over both rails, the slope turned into a vertical
                 // velocity by the speed of the train.
                 var sample = 0f;
-                if (low > 0f)
+                if (rollingGain > 0f)
                 {
                     var drive = 0f;
-                    for (var a = 0; a < sum; a++)
+                    for (var a = 0; a < axleCount; a++)
                     {
                         var at = m_Position - axleBehind[a];
                         drive += axleGain[a] * (profiles[0].SlopeAt(at) + profiles[1].SlopeAt(at));
@@ -247,7 +247,7 @@ namespace BrameNix.CoasterCreator
                     // the contact filter smooths it the way a wheel of finite size would.
                     drive = m_Contact.Low(drive * velocity);
                     var raw = Biquad.Resonate(bands, drive) + direct * drive;
-                    sample += m_RollingHighPass.Process(raw) * low;
+                    sample += m_RollingHighPass.Process(raw) * rollingGain;
                 }
                 else
                 {
@@ -256,15 +256,15 @@ namespace BrameNix.CoasterCreator
                     m_RollingHighPass.Process(0f);
                 }
 
-                if (sleeper > 0f)
+                if (rumbleGain > 0f)
                 {
                     var soft = m_Body.Band(m_Brown.Next()) * 2f;
                     var groan = Biquad.Resonate(m_Groan, m_GroanHighPass.Process(m_White.White())
-                                                         * Mathf.Pow(m_Load, 1.5f)) * k_MagneticBrakes;
-                    sample += (soft + groan) * sleeper;
+                                                         * Mathf.Pow(m_Load, 1.5f)) * 0.6f;
+                    sample += (soft + groan) * rumbleGain;
                 }
 
-                if (lift > 1e-4f || body > 1e-4f)
+                if (whineGain > 1e-4f || buzzGain > 1e-4f)
                 {
                     m_MotorPhase += m_MotorPitch * dt;
                     // The phase is kept in [0, 1) so the double never loses precision over a long
@@ -273,13 +273,13 @@ namespace BrameNix.CoasterCreator
                     var a = (float)(m_MotorPhase * 2.0 * System.Math.PI);
 
                     // A harmonic-rich whine at the motor pitch.
-                    var square = k_MagneticBrakes * Mathf.Sin(a) + 0.35f * Mathf.Sin(2 * a)
+                    var square = 0.6f * Mathf.Sin(a) + 0.35f * Mathf.Sin(2 * a)
                                  + 0.5f * Mathf.Sin(3 * a) + 0.25f * Mathf.Sin(5 * a) + 0.12f * Mathf.Sin(7 * a);
                     square = m_WhineHighPass.Process(square);
 
                     var buzz = m_Buzz.Band(m_White.White()) * (0.9f + 0.1f * Mathf.Sin(a)) * 0.8f * 0.3f;
 
-                    sample += square * lift + buzz * body;
+                    sample += square * whineGain + buzz * buzzGain;
                 }
 
                 if (m_Clunk >= 0)
@@ -295,7 +295,7 @@ namespace BrameNix.CoasterCreator
                         m_Clunk = -1;
                 }
 
-                if (fin > 1e-4f)
+                if (frictionGain > 1e-4f)
                 {
                     var drive = 0f;
                     for (var c = 0; c < braking; c++)
@@ -307,7 +307,7 @@ namespace BrameNix.CoasterCreator
                     }
                     drive = m_FinContact.Low(drive * velocity);
                     var raw = Biquad.Resonate(m_FrictionBands, drive) + 0.08f * drive;
-                    sample += m_FrictionHighPass.Process(raw) * fin;
+                    sample += m_FrictionHighPass.Process(raw) * frictionGain;
                 }
 
                 output[i] = sample;
