@@ -117,14 +117,14 @@ namespace BrameNix.CoasterCreator
             // Two button columns plus one gap between them; the board adds 0.06 m on top of this
             // for a 0.03 m border each side.
             float width = 2f * buttonWidth + gap;
-            float top = textHeight * 6.5f;   // stats strip
+            float statsHeight = textHeight * 6.5f;   // stats strip
             // Centers the whole block on the panel's origin: half the button rows plus half the
             // stats strip lie above zero. With 11 buttons, rows is 6.
-            float y0 = rows * (buttonHeight + gap) * 0.5f + top * 0.5f;  // top edge of the stats strip
+            float y0 = rows * (buttonHeight + gap) * 0.5f + statsHeight * 0.5f;  // top edge of the stats strip
             float boardTop = y0 + textHeight * 2.2f + 0.03f;             // title bar sticks out above it
             // Runs down through the stats strip and every row, then 0.03 m of border; the gap is
             // added back because the last row has no gap after it.
-            float boardBottom = y0 - top - rows * (buttonHeight + gap) - 0.03f + gap;
+            float boardBottom = y0 - statsHeight - rows * (buttonHeight + gap) - 0.03f + gap;
 
             // Background board.
             HologramUI.CreateBoard(transform, new Vector2(0f, (boardTop + boardBottom) * 0.5f),
@@ -136,7 +136,7 @@ namespace BrameNix.CoasterCreator
             title.text = "Debug";
 
             m_Stats = HologramUI.CreateText(transform, "Stats", new Vector2(-width * 0.5f, y0),
-                new Vector2(width, top), textHeight, TextAlignmentOptions.TopLeft);
+                new Vector2(width, statsHeight), textHeight, TextAlignmentOptions.TopLeft);
             m_Stats.color = new Color(0.75f, 0.9f, 1f);
 
             for (int i = 0; i < m_Buttons.Count; i++)
@@ -145,7 +145,7 @@ namespace BrameNix.CoasterCreator
                 float x = -width * 0.5f + buttonWidth * 0.5f + column * (buttonWidth + gap);
                 // Rows start below the stats strip and step down by one button height plus one
                 // gap.
-                float center = y0 - top - buttonHeight * 0.5f - row * (buttonHeight + gap);
+                float center = y0 - statsHeight - buttonHeight * 0.5f - row * (buttonHeight + gap);
                 var entry = m_Buttons[i];
                 // The callback captures entry, declared inside the loop, so each button presses
                 // its own action; a refresh follows so the label and highlight change at once.

@@ -1,7 +1,5 @@
 using UnityEngine;
 using TMPro;
-using UnityEngine.XR.Interaction.Toolkit.Locomotion.Gravity;
-using UnityEngine.XR.Interaction.Toolkit.UI;
 
 namespace BrameNix.CoasterCreator
 {
@@ -265,12 +263,12 @@ namespace BrameNix.CoasterCreator
 
             // Both speed and height are multiplied by 16 before display; 3.6 turns metres per
             // second into km/h.
-            m_Now[0] = Mathf.Abs(train.Velocity) * SegmentTypes.ModelScale * 3.6f;
+            m_Now[(int)Stat.Speed] = Mathf.Abs(train.Velocity) * SegmentTypes.ModelScale * 3.6f;
             // Heights below the station read as zero rather than negative.
-            m_Now[1] = Mathf.Max(0f, (seat.y - zero) * SegmentTypes.ModelScale);
-            m_Now[2] = felt.y;
-            m_Now[3] = felt.x;
-            m_Now[4] = felt.z;
+            m_Now[(int)Stat.Height] = Mathf.Max(0f, (seat.y - zero) * SegmentTypes.ModelScale);
+            m_Now[(int)Stat.Vertical] = felt.y;
+            m_Now[(int)Stat.Lateral] = felt.x;
+            m_Now[(int)Stat.Forward] = felt.z;
 
             m_Lap.Add(m_Now, dt);
             // Airtime accumulates frames whose vertical G is below the threshold, not continuous

@@ -60,7 +60,7 @@ namespace BrameNix.CoasterCreator
         /// Seven entries, one per tool; the index is cast straight to TerrainTool, so the tool
         /// order must match k_ToolLabels.
         /// </summary>
-        readonly Button[] m_ToolButtons = new Button[7];
+        readonly Button[] m_ToolButtons = new Button[k_ToolLabels.Length];
         readonly Button[] m_GroundButtons = new Button[5];
         readonly Button[] m_WaterButtons = new Button[5];
         Transform[] m_GroundFrames;
@@ -136,12 +136,12 @@ namespace BrameNix.CoasterCreator
             // The ground row, with the swatch name under each.
             int count = m_GroundButtons.Length;
             // Even spacing between five swatches; with a count of one this divides by zero.
-            float scatter = (inner - count * swatchSize) / (count - 1);
+            float swatchGap = (inner - count * swatchSize) / (count - 1);
             m_GroundFrames = new Transform[count];
             for (int i = 0; i < count; i++)
             {
                 GroundType type = (GroundType)i;
-                var center = new Vector2(left + swatchSize * 0.5f + i * (swatchSize + scatter), y - swatchSize * 0.5f);
+                var center = new Vector2(left + swatchSize * 0.5f + i * (swatchSize + swatchGap), y - swatchSize * 0.5f);
                 m_GroundFrames[i] = CreateQuad(Content, type + " Frame", center,
                     Vector2.one * (swatchSize + 0.004f), 0.0005f, accentMaterial);
                 var button = AddButton(type.ToString(), center, Vector2.one * swatchSize, "", () =>
@@ -155,7 +155,7 @@ namespace BrameNix.CoasterCreator
 
                 var label = CreateText(Content, type + " Label",
                     new Vector2(center.x, y - swatchSize - labelHeight * 0.75f),
-                    new Vector2(swatchSize + scatter, labelHeight * 1.5f),
+                    new Vector2(swatchSize + swatchGap, labelHeight * 1.5f),
                     labelHeight * 0.9f, TextAlignmentOptions.Center);
                 label.text = type.ToString();
                 m_GroundRow.Add(button.root.gameObject);
@@ -170,7 +170,7 @@ namespace BrameNix.CoasterCreator
                 WaterType type = (WaterType)i;
                 // Uses the ground row's spacing so the water swatches sit exactly over the ground
                 // swatches; only one row shows at a time.
-                var center = new Vector2(left + swatchSize * 0.5f + i * (swatchSize + scatter), y - swatchSize * 0.5f);
+                var center = new Vector2(left + swatchSize * 0.5f + i * (swatchSize + swatchGap), y - swatchSize * 0.5f);
                 m_WaterFrames[i] = CreateQuad(Content, type + " Water Frame", center,
                     Vector2.one * (swatchSize + 0.004f), 0.0005f, accentMaterial);
                 var button = AddButton(type + " Water", center, Vector2.one * swatchSize, "", () => brush.water = type);
@@ -180,7 +180,7 @@ namespace BrameNix.CoasterCreator
 
                 var label = CreateText(Content, type + " Water Label",
                     new Vector2(center.x, y - swatchSize - labelHeight * 0.75f),
-                    new Vector2(swatchSize + scatter, labelHeight * 1.5f),
+                    new Vector2(swatchSize + swatchGap, labelHeight * 1.5f),
                     labelHeight * 0.9f, TextAlignmentOptions.Center);
                 label.text = type.ToString();
                 m_WaterRow.Add(button.root.gameObject);
