@@ -103,14 +103,14 @@ namespace BrameNix.CoasterCreator
 
             if (train) train.SetCoasterType(coasterType);
 
-            if (!station || !station.TryGetComponent<CoasterStation>(out CoasterStation bench) ||
+            if (!station || !station.TryGetComponent<CoasterStation>(out CoasterStation coasterStation) ||
                 !stationExit) return;
 
             // SetInverted can move the exit, so its height is read before and after to find how
             // far every arrow must follow. Saved starts shift too, or a later restore would put
             // the point back at the old height.
             float before = stationExit.position.y;
-            bench.SetInverted(style == TrackStyle.InvertedBM);
+            coasterStation.SetInverted(style == TrackStyle.InvertedBM);
             float shift = stationExit.position.y - before;
             // A shift this small counts as none, which skips a rebuild when the station didn't
             // actually flip.
@@ -555,14 +555,14 @@ namespace BrameNix.CoasterCreator
             if (next != null && next.TryGetComponent<TrackPiece>(out TrackPiece nextPiece))
                 nextPiece.hasSavedStart = false;
 
-            SegmentTypeInfo acrossRule = RuleEndingAt(anchor);   // the segment into this arrow
-            SegmentTypeInfo nearRule = next != null ? RuleEndingAt(next) : null; // the segment out of it
+            SegmentTypeInfo incomingRule = RuleEndingAt(anchor);   // the segment into this arrow
+            SegmentTypeInfo outgoingRule = next != null ? RuleEndingAt(next) : null; // the segment out of it
 
             pose = SegmentConstraints.Constrain(
                 pose,
-                acrossRule,
+                incomingRule,
                 new Pose(previous.position, previous.rotation),
-                nearRule,
+                outgoingRule,
                 next != null ? new Pose(next.position, next.rotation) : default,
                 TangentScale);
 
@@ -650,7 +650,7 @@ namespace BrameNix.CoasterCreator
 
             // Sideways along the level, whatever the track's banking.
             Quaternion flat = LevelGrabTransformer.Flatten(last.rotation);
-            Vector3 forward = last.position + last.forward * buttonDistance;
+            Vector3 ahead = last.position + last.forward * buttonDistance;
             Vector3 sideways = flat * Vector3.right * (buttonSpacing * 0.5f);
 
             if (m_Camera == null) m_Camera = Camera.main;
@@ -661,14 +661,14 @@ namespace BrameNix.CoasterCreator
             bool canAdd  = editing && !closed;
             // The add button moves left only when the remove button shows beside it; otherwise
             // it's centered.
-            bool canEdit = editing && !closed && anchors.Count > 0;
+            bool canRemove = editing && !closed && anchors.Count > 0;
             bool canLink = editing && (closed || CanLink);
 
             // The link button sits over the joint, a little above the track.
             if (SetVisible(addButton, canAdd))
-                PlaceButton(addButton.transform, canEdit ? forward - sideways : forward);
-            if (SetVisible(removeButton, canEdit))
-                PlaceButton(removeButton.transform, forward + sideways);
+                PlaceButton(addButton.transform, canRemove ? ahead - sideways : ahead);
+            if (SetVisible(removeButton, canRemove))
+                PlaceButton(removeButton.transform, ahead + sideways);
             if (SetVisible(linkButton, canLink))
             {
                 // Only reached when canLink is true. That means closed or CanLink, and closed
@@ -690,12 +690,12 @@ namespace BrameNix.CoasterCreator
             button.position = position;
             if (m_Camera == null) return;
 
-            Vector3 away = m_Camera.transform.position - position;
-            away.y = 0f;
+            Vector3 toCamera = m_Camera.transform.position - position;
+            toCamera.y = 0f;
             // The direction is flattened, so buttons stay upright. A camera straight above skips
             // the turn.
-            if (away.sqrMagnitude > 0.000001f)
-                button.rotation = Quaternion.LookRotation(-away, Vector3.up);
+            if (toCamera.sqrMagnitude > 0.000001f)
+                button.rotation = Quaternion.LookRotation(-toCamera, Vector3.up);
         }
     }
 }
