@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using TMPro;
 using Unity.XR.CoreUtils;
 using UnityEngine;
@@ -212,8 +210,7 @@ namespace BrameNix.CoasterCreator
         void RefreshSleeves()
         {
             m_Frames.Sync();
-            var count = m_Frames.CurveCount;
-            var sleeveCount = Mathf.Max(0, count);
+            var sleeveCount = m_Frames.CurveCount;
             while (m_Sleeves.Count > sleeveCount)
             {
                 // The sleeve mesh is created per sleeve and owned here, so it is destroyed along
@@ -231,19 +228,18 @@ namespace BrameNix.CoasterCreator
             for (var i = 0; i < m_Sleeves.Count; i++)
             {
                 var sleeve = m_Sleeves[i];
-                var curveIndex = i;
-                sleeve.curve = curveIndex;
+                sleeve.curve = i;
                 // Sleeve i ends at anchor i + 1, wrapping to anchor 0 for the last curve so a
                 // closed loop works. Curve 0 is the station and gets no piece.
-                var end = curveIndex > 0 ? m_Connector.anchors[(curveIndex + 1) % m_Connector.anchors.Length] : null;
+                var end = i > 0 ? m_Connector.anchors[(i + 1) % m_Connector.anchors.Length] : null;
                 sleeve.piece = end != null ? end.GetComponent<TrackPiece>() : null;
-                var version = m_Frames.CurveVersion(curveIndex);
+                var version = m_Frames.CurveVersion(i);
                 // Meshes are rebuilt only when TrackFrames reports a new version for the curve;
                 // new sleeves start at -1 so they always build once.
                 if (m_SleeveVersions[i] != version)
                 {
                     m_SleeveVersions[i] = version;
-                    BuildSleeveMesh(curveIndex, sleeve.meshFilter.sharedMesh);
+                    BuildSleeveMesh(i, sleeve.meshFilter.sharedMesh);
                     // Clearing the collider's mesh first makes it take the rebuilt vertices;
                     // assigning the same mesh again alone may leave the old collision shape.
                     sleeve.meshCollider.sharedMesh = null;
@@ -288,7 +284,7 @@ namespace BrameNix.CoasterCreator
         void BuildSleeveMesh(int curve, Mesh mesh)
         {
             var length = m_Frames.CurveLength(curve);
-            var builder = new MeshBuilder();
+            var meshBuilder = new MeshBuilder();
             // At least one section, so a zero-length curve still gets a closed box. At 16 sections
             // per meter, a 2.3 m curve gets ceil(36.8) = 37 sections and 38 rings of points.
             var sections = Mathf.Max(1, Mathf.CeilToInt(length * sectionsPerMeter));
@@ -320,17 +316,17 @@ namespace BrameNix.CoasterCreator
                     // side's normal points from that center out through the side's midpoint.
                     var center = (points[section, 0] + points[section, 2]) * 0.5f;
                     var middle = (points[section, side] + points[section, nextSide]) * 0.5f;
-                    var side_normal = (middle - center).normalized;
-                    builder.AddFlatQuad(points[section, side], points[section, nextSide],
-                        points[section + 1, nextSide], points[section + 1, side], side_normal);
+                    var sideNormal = (middle - center).normalized;
+                    meshBuilder.AddFlatQuad(points[section, side], points[section, nextSide],
+                        points[section + 1, nextSide], points[section + 1, side], sideNormal);
                 }
             }
             // End caps close the tube, so the collider covers the whole width and height at both ends.
-            builder.AddFlatQuad(points[0, 0], points[0, 1], points[0, 2], points[0, 3], -tangents[0]);
+            meshBuilder.AddFlatQuad(points[0, 0], points[0, 1], points[0, 2], points[0, 3], -tangents[0]);
             // The last cap faces along the tangent at the far end, the first against the tangent
             // at the start, so both face outward.
-            builder.AddFlatQuad(points[sections, 0], points[sections, 1], points[sections, 2], points[sections, 3], tangents[sections]);
-            builder.WriteTo(mesh);
+            meshBuilder.AddFlatQuad(points[sections, 0], points[sections, 1], points[sections, 2], points[sections, 3], tangents[sections]);
+            meshBuilder.WriteTo(mesh);
         }
 
 
@@ -495,7 +491,7 @@ namespace BrameNix.CoasterCreator
             var height = margin * 2 + titleBlock + rows * rowHeight;
             m_Background.localScale = new Vector3(width, height, 1);
             var y = height * 0.5f - margin - titleBlock * 0.5f;
-            ((RectTransform)m_Title.rectTransform).localPosition = new Vector3(0, y, -0.002f);
+            m_Title.rectTransform.localPosition = new Vector3(0, y, -0.002f);
             y -= titleBlock * 0.5f + rowHeight * 0.5f;
             for (var i = 0; i < m_Rows.Count; i++)
             {

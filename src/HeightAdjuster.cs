@@ -11,9 +11,6 @@ using UnityEngine.XR.Interaction.Toolkit.Interactables;
 using UnityEngine.XR.Interaction.Toolkit.Interactors;
 using UnityEngine.XR.Interaction.Toolkit.Interactors.Casters;
 using UnityEngine.XR.Interaction.Toolkit.Locomotion.Gravity;
-using NearFarInteractor = UnityEngine.XR.Interaction.Toolkit.Interactors.NearFarInteractor;
-using XRBaseInteractor = UnityEngine.XR.Interaction.Toolkit.Interactors.XRBaseInteractor;
-using XRBaseInputInteractor = UnityEngine.XR.Interaction.Toolkit.Interactors.XRBaseInputInteractor;
 
 namespace BrameNix.CoasterCreator
 {
@@ -301,9 +298,9 @@ namespace BrameNix.CoasterCreator
 
             // Scaling about the rig's pivot shifts the head sideways when the camera is
             // off-center, and this offset moves it back.
-            Vector3 headRigSpace = head.position;
+            Vector3 headAfter = head.position;
             Vector3 rigPosition = rig.transform.position + new Vector3(
-                headBefore.x - headRigSpace.x, 0f, headBefore.z - headRigSpace.z);
+                headBefore.x - headAfter.x, 0f, headBefore.z - headAfter.z);
             // The ground is sampled at the new rig position, so the rig lands on the terrain at
             // that spot and not at the old height.
             rigPosition.y = GroundAt(rigPosition) + rigHeight;
@@ -530,11 +527,11 @@ namespace BrameNix.CoasterCreator
             collider.center = new Vector3(0, 0f, -0.003f);
             collider.size = new Vector3(0.24f, 0.08f, 0.006f);
 
-            var track = button.AddComponent<TrackEndButton>();
+            var pressButton = button.AddComponent<TrackEndButton>();
             // A hover scale of 1 keeps the button from growing on hover.
-            track.pressOnTouch = true;
-            track.hoverScale = 1f;
-            track.Pressed += press;
+            pressButton.pressOnTouch = true;
+            pressButton.hoverScale = 1f;
+            pressButton.Pressed += press;
 
             var tile = Primitive(PrimitiveType.Quad, "Tile", button.transform, buttonMaterial);
             tile.gameObject.layer = 7;
