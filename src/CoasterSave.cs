@@ -1,5 +1,4 @@
 using System;
-using Object = UnityEngine.Object;
 using UnityEngine;
 namespace BrameNix.CoasterCreator
 {
@@ -66,13 +65,13 @@ namespace BrameNix.CoasterCreator
 			var flat = new Vector2(facing.x, facing.z).magnitude;
 			var rise = flat > 0.0001f ? facing.y / flat : 0f;
 			var reach = pose.position - other.position;
-			var sidewaysReach = new Vector2(reach.x, reach.z).magnitude;   // how far apart the two anchors lie along the ground
-			Decompose(other.rotation, out var pitchOfOther, out var yawOfOther, out var rollOfOther);
-			Decompose(pose.rotation, out var pitchOfPose, out var yawOfPose, out var rollOfPose);
+			var groundReach = new Vector2(reach.x, reach.z).magnitude;   // how far apart the two anchors lie along the ground
+			Decompose(other.rotation, out var pitchOfOther, out _, out _);
+			Decompose(pose.rotation, out _, out var yawOfPose, out var rollOfPose);
 			var candidate = pose;
 			// The candidate sits on the line running out from the other anchor's facing. For
 			// example, a rise of 0.5 over 4 m of ground puts it 2 m higher when it is an end.
-			candidate.position.y = other.position.y + (poseIsEnd ? 1 : -1) * sidewaysReach * rise;
+			candidate.position.y = other.position.y + (poseIsEnd ? 1 : -1) * groundReach * rise;
 			candidate.rotation = Quaternion.Euler(pitchOfOther, yawOfPose, rollOfPose);
 			// The curve reaches its steepest part near, not at, an end, so bisect down to where the whole curve is within the limit.
 			var lo = 0f; var hi = 1f; // how close the result is to `pose` as is, as a fraction of the way from `candidate`

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Unity.Mathematics;
 using UnityEngine;
 
 namespace BrameNix.CoasterCreator
@@ -204,15 +203,15 @@ namespace BrameNix.CoasterCreator
             }
 
             // The exit anchors the station. Without an exit, the station starts at z = 0.
-            var center = exit != null ? exit.localPosition.z : Length * 0.5f;
+            var exitZ = exit != null ? exit.localPosition.z : Length * 0.5f;
             // The mesh is centred half a length behind the exit.
-            var meshCenter = center - Length * 0.5f;
+            var meshCenter = exitZ - Length * 0.5f;
 
             // The exit keeps its position along the track, raised when inverted; the entry lies one station
             // length behind it.
             if (entry != null && exit != null)
             {
-                exit.localPosition = new Vector3(exit.localPosition.x, m_Inverted ? invertedTrackHeight : 0f, center);
+                exit.localPosition = new Vector3(exit.localPosition.x, m_Inverted ? invertedTrackHeight : 0f, exitZ);
                 entry.localPosition = exit.localPosition - Vector3.forward * Length;
             }
 
@@ -220,7 +219,7 @@ namespace BrameNix.CoasterCreator
             if (grabColliders != null)
             {
                 // 0.022 m past each end.
-                const float kShort = 0.022f * 2f;
+                const float kOverhang = 0.022f * 2f;
 
                 foreach (var boxCollider in grabColliders)
                 {
@@ -228,7 +227,7 @@ namespace BrameNix.CoasterCreator
                         continue;
 
                     boxCollider.center = new Vector3(boxCollider.center.x, boxCollider.center.y, meshCenter);
-                    boxCollider.size = new Vector3(boxCollider.size.x, boxCollider.size.y, Length + kShort);
+                    boxCollider.size = new Vector3(boxCollider.size.x, boxCollider.size.y, Length + kOverhang);
                 }
             }
 
