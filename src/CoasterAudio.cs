@@ -122,7 +122,7 @@ namespace BrameNix.CoasterCreator
                     continue;
                 for (var end = 0; end < 2; end++)
                 {
-                    var wheel = (Vector3)cars[c].position
+                    var wheel = cars[c].position
                                 + cars[c].forward * (train.bogieSpacing * (end == 0 ? 0.5f : -0.5f));
                     var distance = Vector3.Distance(wheel, ear) / rigScale;
                     // Gain falls off gently with distance: 1 at the ear, 0.5 at 1.5 m and 0.2 at 6
@@ -169,7 +169,7 @@ namespace BrameNix.CoasterCreator
             {
                 if (cars[c] == null)
                     continue;
-                var here = (Vector3)cars[c].position;
+                var here = cars[c].position;
                 // The last car has no next car, so its segment shrinks to a single point.
                 var next = c + 1 < cars.Count && cars[c + 1] != null ? cars[c + 1].position : here;
                 var segment = next - here;
@@ -177,10 +177,10 @@ namespace BrameNix.CoasterCreator
                     ? Mathf.Clamp01(Vector3.Dot(ear - here, segment) / segment.sqrMagnitude)
                     : 0f;
                 var closest = here + segment * param;
-                var distance = (closest - ear).sqrMagnitude;
-                if (distance < best)
+                var sqrDistance = (closest - ear).sqrMagnitude;
+                if (sqrDistance < best)
                 {
-                    best = distance;
+                    best = sqrDistance;
                     spot = closest;
                 }
             }

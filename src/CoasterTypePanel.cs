@@ -97,12 +97,12 @@ namespace BrameNix.CoasterCreator {
             box.center = new Vector3(0, 0, -0.003f);
             box.size   = new Vector3(buttonSize, buttonSize, 0.006f);
 
-            var end = go.AddComponent<TrackEndButton>();
+            var press = go.AddComponent<TrackEndButton>();
             // Pressing on touch with no hover growth suits a button that is poked directly.
-            end.pressOnTouch = true;
-            end.hoverScale   = 1;
+            press.pressOnTouch = true;
+            press.hoverScale   = 1;
             // The lambda captures the loop's own type, so each button reports its own coaster.
-            end.Pressed      += () => OnPressed(type);
+            press.Pressed      += () => OnPressed(type);
 
             m_Faces[index] = CreateQuad(go.transform, "Tile", buttonSize, 0, tileMaterial);
 

@@ -124,18 +124,18 @@ namespace BrameNix.CoasterCreator
             else
             {
                 // Steel: a vertical loop of four pieces, drifting sideways as it goes round.
-                var bankCenter = new Vector3(3.30f, 0.62f, 0.9f);
+                var loopCenter = new Vector3(3.30f, 0.62f, 0.9f);
                 // i runs 1 to 4, so pieces sit at 90, 180, 270 and 360 degrees round the loop,
                 // each 0.04 m further sideways to clear its own track.
                 for (int i = 1; i <= 4; i++)
                 {
                     float a = i * 90f * Mathf.Deg2Rad;
-                    var position = bankCenter + new Vector3(Mathf.Sin(a) * 0.36f, -Mathf.Cos(a) * 0.36f,
+                    var position = loopCenter + new Vector3(Mathf.Sin(a) * 0.36f, -Mathf.Cos(a) * 0.36f,
                         0.04f * i);
                     var forward = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
                     // Up points to the loop's center, so riders face inward all the way round.
-                    var leftward = new Vector3(-Mathf.Sin(a), Mathf.Cos(a), 0f);
-                    pieces.Add(new Piece { pose = new Pose(position, Quaternion.LookRotation(forward, leftward)),
+                    var inward = new Vector3(-Mathf.Sin(a), Mathf.Cos(a), 0f);
+                    pieces.Add(new Piece { pose = new Pose(position, Quaternion.LookRotation(forward, inward)),
                         type = SegmentType.Track });
                 }
             }

@@ -159,10 +159,10 @@ namespace BrameNix.CoasterCreator
             // The head's world scale tracks the player's size, so distance, drop and text size
             // stay the same to the eye at any size.
             float scale = t.lossyScale.y;
-            Vector3 flat = t.forward;
+            Vector3 forward = t.forward;
             m_Note.transform.SetPositionAndRotation(
-                t.position + flat * (noteDistance * scale) - t.up * (0.08f * scale),
-                Quaternion.LookRotation(flat, t.up));
+                t.position + forward * (noteDistance * scale) - t.up * (0.08f * scale),
+                Quaternion.LookRotation(forward, t.up));
             m_Note.transform.localScale = Vector3.one * scale;
             // Fades over the last 0.4 seconds: at 0.2 seconds left, alpha is 0.5.
             m_Note.alpha = Mathf.Clamp01(m_NoteTimer / 0.4f);

@@ -14,13 +14,13 @@ namespace BrameNix.CoasterCreator
             if (m_Camera == null)
                 return;
 
-            Vector3 toCamera = transform.position - m_Camera.transform.position;
+            Vector3 fromCamera = transform.position - m_Camera.transform.position;
             // Height is flattened so labels turn only about the vertical and never tilt back.
-            toCamera.y = 0f;
+            fromCamera.y = 0f;
             // Skipped when the camera is right above or at the label, where the direction has no
             // length.
-            if (toCamera.sqrMagnitude > 1e-6f)
-                transform.rotation = Quaternion.LookRotation(toCamera, Vector3.up);
+            if (fromCamera.sqrMagnitude > 1e-6f)
+                transform.rotation = Quaternion.LookRotation(fromCamera, Vector3.up);
         }
     }
 }

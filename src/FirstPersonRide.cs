@@ -254,11 +254,11 @@ namespace BrameNix.CoasterCreator
             }
 
             // The rig turns by minus your head's yaw, so your gaze points straight along the car.
-            Quaternion yaw = m_Car.rotation * Quaternion.Euler(0f, -m_HeadYaw, 0f);
+            Quaternion rigRotation = m_Car.rotation * Quaternion.Euler(0f, -m_HeadYaw, 0f);
             float scale = rig.transform.localScale.y;
             rig.transform.SetPositionAndRotation(
-                m_Car.TransformPoint(m_Seat) - yaw * (m_HeadOffset * scale),
-                yaw);
+                m_Car.TransformPoint(m_Seat) - rigRotation * (m_HeadOffset * scale),
+                rigRotation);
         }
 
         private void CheckLeave()

@@ -88,13 +88,13 @@ namespace BrameNix.CoasterCreator
         static void AddStep(float[] height, int count, int at, float jump, float width)
         {
             // The rise takes at least two samples, so the slope stays finite.
-            var e = Mathf.Max(2, Mathf.RoundToInt(width / Step));
+            var riseSamples = Mathf.Max(2, Mathf.RoundToInt(width / Step));
             for (var i = 0; i < count; i++)
             {
                 // Samples past the step, wrapped; the linear term keeps the loop closed.
                 var behind = (i - at + count) % count;
-                var ease = behind < e
-                    ? 0.5f - 0.5f * Mathf.Cos(Mathf.PI * behind / e)
+                var ease = behind < riseSamples
+                    ? 0.5f - 0.5f * Mathf.Cos(Mathf.PI * behind / riseSamples)
                     : 1f;
                 // Taking away jump·behind/count makes the step ramp back down over the whole loop,
                 // so the start and end heights still match.

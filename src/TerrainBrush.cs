@@ -104,14 +104,14 @@ namespace BrameNix.CoasterCreator
 
         void Update()
         {
-            bool mode = terrain != null && EditModes.Current == EditMode.Terrain
+            bool active = terrain != null && EditModes.Current == EditMode.Terrain
                         && EditModes.CanEdit && !PauseMenu.IsOpen
                         && (ride == null || !ride.IsRiding)
                         && (height == null || !height.IsOpen);
 
             // Searching for interactors scans the whole scene, so it runs at most once a second,
             // and only in terrain mode.
-            if (mode && Time.unscaledTime >= m_NextSearch)
+            if (active && Time.unscaledTime >= m_NextSearch)
             {
                 m_Hand = FindRightHand();
                 m_NextSearch = Time.unscaledTime + 1f;
@@ -119,7 +119,7 @@ namespace BrameNix.CoasterCreator
 
             // Leaving the mode ends any stroke, hides the ring and marks the trigger as held, so
             // coming back needs a fresh press.
-            if (!mode || m_Hand == null || !m_Hand.isActiveAndEnabled)
+            if (!active || m_Hand == null || !m_Hand.isActiveAndEnabled)
             {
                 if (terrain != null) terrain.EndStroke();
                 Shader.SetGlobalColor(k_BrushColorId, Color.clear);
@@ -128,9 +128,9 @@ namespace BrameNix.CoasterCreator
             }
 
             // The hand's own ray, forward from the far caster's origin.
-            var pose = (m_Hand.farInteractionCaster as CurveInteractionCaster);
-            var origin = pose != null && pose.effectiveCastOrigin != null
-                ? pose.effectiveCastOrigin : m_Hand.transform;
+            var caster = m_Hand.farInteractionCaster as CurveInteractionCaster;
+            var origin = caster != null && caster.effectiveCastOrigin != null
+                ? caster.effectiveCastOrigin : m_Hand.transform;
             float scale = height != null ? height.Scale : 1f;
             var ray = new Ray(origin.position, origin.forward);
             // Reach grows with the rig's scale; the floor of 0.1 keeps a tiny or zero scale from

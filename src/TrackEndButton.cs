@@ -50,14 +50,14 @@ namespace BrameNix.CoasterCreator
             // CheckTouch arms it once the poke point is past releaseDistance.
             m_TouchArmed = false;
             m_Interactable.selectEntered.AddListener(OnSelectEntered);
-            m_Interactable.hoverEntered.AddListener(OnHoverChanged);
+            m_Interactable.hoverEntered.AddListener(OnHoverEntered);
             m_Interactable.hoverExited.AddListener(OnHoverExited);
         }
 
         void OnDisable()
         {
             m_Interactable.selectEntered.RemoveListener(OnSelectEntered);
-            m_Interactable.hoverEntered.RemoveListener(OnHoverChanged);
+            m_Interactable.hoverEntered.RemoveListener(OnHoverEntered);
             m_Interactable.hoverExited.RemoveListener(OnHoverExited);
             // The scale is reset to base at once, so a re-enabled button does not start from a
             // half-grown size.
@@ -151,7 +151,7 @@ namespace BrameNix.CoasterCreator
             Press();
         }
 
-        void OnHoverChanged(HoverEnterEventArgs args)
+        void OnHoverEntered(HoverEnterEventArgs args)
         {
             m_ScaleTarget = hoverScale;
         }

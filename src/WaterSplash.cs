@@ -118,13 +118,13 @@ namespace BrameNix.CoasterCreator
             });
             fade.color = gradient;
             // Only the drag slows the particles; the speed limit itself never applies.
-            var stretch = system.limitVelocityOverLifetime;
-            stretch.enabled = true;
+            var drag = system.limitVelocityOverLifetime;
+            drag.enabled = true;
             // With the limit at the largest float only the drag takes effect.
-            stretch.limit = float.MaxValue;
-            stretch.drag = slowing;
-            stretch.multiplyDragByParticleSize = false;
-            stretch.multiplyDragByParticleVelocity = false;
+            drag.limit = float.MaxValue;
+            drag.drag = slowing;
+            drag.multiplyDragByParticleSize = false;
+            drag.multiplyDragByParticleVelocity = false;
             var swell = system.sizeOverLifetime;
             swell.enabled = true;
             swell.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.7f, 1f, 1.4f));
@@ -258,7 +258,7 @@ namespace BrameNix.CoasterCreator
             right = right.sqrMagnitude > 1e-6f ? right.normalized : Vector3.right;
             // Velocities and sizes are computed at full size and brought down to the model by this
             // factor.
-            float back = 1f / Scale;
+            float toModel = 1f / Scale;
             var drop = new ParticleSystem.EmitParams();
             for (int i = 0; i < count; i++)
             {
@@ -271,8 +271,8 @@ namespace BrameNix.CoasterCreator
                 float outward = UnityEngine.Random.Range(0.1f, 0.35f) * speed;
                 float ahead = UnityEngine.Random.Range(0.1f, 0.5f) * speed;
                 drop.position = origin;
-                drop.velocity = (Vector3.up * up + right * (side * outward) + forward * ahead) * back;
-                drop.startSize = UnityEngine.Random.Range(0.12f, 0.35f) * back;
+                drop.velocity = (Vector3.up * up + right * (side * outward) + forward * ahead) * toModel;
+                drop.startSize = UnityEngine.Random.Range(0.12f, 0.35f) * toModel;
                 drop.startLifetime = UnityEngine.Random.Range(0.7f, 1.3f);
                 drop.startColor = new Color(m_Tint.r, m_Tint.g, m_Tint.b, UnityEngine.Random.Range(0.6f, 0.95f));
                 m_Particles.Emit(drop, 1);
@@ -288,8 +288,8 @@ namespace BrameNix.CoasterCreator
                 var spot = UnityEngine.Random.insideUnitCircle * carHalfWidth * 2f;
                 drop.position = new Vector3(car.x + spot.x, level + carHalfWidth * 0.5f, car.z + spot.y);
                 drop.velocity = (Vector3.up * UnityEngine.Random.Range(0.5f, 1.5f) + forward * (speed * 0.15f)
-                    + new Vector3(spot.x, 0f, spot.y).normalized * UnityEngine.Random.Range(0.5f, 2f)) * back;
-                drop.startSize = UnityEngine.Random.Range(0.8f, 1.8f) * Mathf.Clamp(speed / 10f, 0.6f, 2f) * back;
+                    + new Vector3(spot.x, 0f, spot.y).normalized * UnityEngine.Random.Range(0.5f, 2f)) * toModel;
+                drop.startSize = UnityEngine.Random.Range(0.8f, 1.8f) * Mathf.Clamp(speed / 10f, 0.6f, 2f) * toModel;
                 drop.startLifetime = UnityEngine.Random.Range(1.2f, 2f);
                 drop.startColor = new Color(m_Tint.r, m_Tint.g, m_Tint.b, UnityEngine.Random.Range(0.2f, 0.35f));
                 m_Mist.Emit(drop, 1);
